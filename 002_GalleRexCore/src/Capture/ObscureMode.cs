@@ -1,0 +1,4 @@
+namespace GalleRex.Core.Capture;
+
+/// <summary>Weichzeichnen vs Verpixeln.</summary>
+public enum ObscureMode { Blur, Pixelate }
