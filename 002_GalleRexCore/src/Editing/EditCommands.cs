@@ -8,22 +8,16 @@
  */
 using GalleRex.Core.Imaging;
 using SkiaSharp;
+using L = GalleRex.Core.Localization.L;
 
 namespace GalleRex.Core.Editing;
 
-/// <summary>Non-destructive pixel operations applied on top of the working bitmap.</summary>
-public abstract record EditOp
-{
-    /// <summary>Applies the operation, returning a new bitmap and leaving the input untouched.</summary>
-    public abstract SKBitmap Apply(SKBitmap input);
-}
-
-public sealed record ResizeOp(int Width, int Height) : EditOp
+public sealed record ResizeOp(int Width, int Height) : EditOp(L.F("Größe {0} × {1}", Width, Height))
 {
     public override SKBitmap Apply(SKBitmap input) => ImageOps.Resize(input, Width, Height);
 }
 
-public sealed record AdjustOp(int Brightness, int Contrast) : EditOp
+public sealed record AdjustOp(int Brightness, int Contrast) : EditOp(L.F("Helligkeit {0}, Kontrast {1}", Brightness, Contrast))
 {
     public override SKBitmap Apply(SKBitmap input) => ImageOps.BrightnessContrast(input, Brightness, Contrast);
 }

@@ -12,44 +12,6 @@ using SkiaSharp;
 
 namespace GalleRex.Core.Export;
 
-/// <summary>Ergebnis eines Exports einer Variante.</summary>
-public sealed class ExportResult
-{
-    /// <summary>
-    /// Encoded file bytes; empty until Render fills it.
-    /// </summary>
-    public byte[] Data { get; set; } = [];
-    /// <summary>
-    /// Final pixel size of Data; it differs from PlannedWidth/PlannedHeight only when the image was
-    /// shrunk to meet the size limit.
-    /// </summary>
-    public int Width { get; set; }
-    public int Height { get; set; }
-    /// <summary>
-    /// Crop rectangle actually used, in source pixels, after clamping.
-    /// </summary>
-    public SKRectI Crop { get; set; }
-    public OutputFormat Format { get; set; }
-    /// <summary>
-    /// Quality of the returned encode; Render leaves it null for lossless formats.
-    /// </summary>
-    public int? QualityUsed { get; set; }
-    /// <summary>Hinweise zum Export, z. B. Hochskalierung oder verwendete Qualität.</summary>
-    public List<string> Notes { get; } = [];
-
-    /// <summary>Geplante Abmessung vor Dateigrenze/Hochskalierung.</summary>
-    public int PlannedWidth { get; set; }
-    public int PlannedHeight { get; set; }
-    /// <summary>Dateigrenze des Profils in Byte (null = keine).</summary>
-    public long? MaxBytes { get; set; }
-    /// <summary>Bild musste innerhalb der Dateigrenze verkleinert werden.</summary>
-    public bool DownscaledToMeetSize { get; set; }
-    /// <summary>Vorschlag: größte Abmessung, die die Dateigrenze einhält (wenn Verkleinern nicht erlaubt ist).</summary>
-    public SKSizeI? SuggestedSize { get; set; }
-    /// <summary>Der Crop war kleiner als die geplante Abmessung → hochskaliert.</summary>
-    public bool Upscaled { get; set; }
-}
-
 public static class ExportEngine
 {
     /// <summary>Standard-Crop: aktueller Bildausschnitt, zentriert auf das Seitenverhältnis.</summary>

@@ -12,9 +12,6 @@ using SkiaSharp;
 
 namespace GalleRex.Core.Export;
 
-/// <summary>Zielformat der Konvertierung.</summary>
-public enum ConvertFormat { Jpeg, Png, Webp, WebpLossless, Bmp, Tiff }
-
 public sealed class ConvertOptions
 {
     public ConvertFormat Format { get; set; }

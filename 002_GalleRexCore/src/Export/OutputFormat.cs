@@ -7,8 +7,19 @@ using System.Text.Json.Serialization;
 namespace GalleRex.Core.Export;
 
 /// <summary>Unterstützte Ausgabeformate der Export-Engine.</summary>
+/// <summary>The four export targets.</summary>
 [JsonConverter(typeof(JsonStringEnumConverter))]
-public enum OutputFormat { Png, Jpeg, WebpLossy, WebpLossless }
+public enum OutputFormat
+{
+    /// <summary>Lossless PNG.</summary>
+    Png,
+    /// <summary>JPEG at a chosen quality.</summary>
+    Jpeg,
+    /// <summary>WebP, lossy, at a chosen quality.</summary>
+    WebpLossy,
+    /// <summary>WebP, lossless.</summary>
+    WebpLossless
+}
 
 /// <summary>Geteilte Format-Eigenschaften für Export, Anzeige und Codec-Auswahl.</summary>
 public static class OutputFormatInfo

@@ -45,7 +45,7 @@ namespace GalleRex.Core.Export
             // text.
             if (v.EffectiveAspect is { } a && a > 0 && h.Height > 0
                 && Math.Abs(((double)h.Width / h.Height) / a - 1.0) > AspectTolerance)
-                list.Add(new Deviation(DeviationKind.Aspect,
+                list.Add(new Deviation(DeviationKind.AspectRatio,
                     L.F("Seitenverhältnis {0} statt {1}",
                         CropMath.FormatRatio(h.Width, h.Height),
                         v.Width is > 0 && v.Height is > 0 ? CropMath.FormatRatio(v.Width.Value, v.Height.Value)

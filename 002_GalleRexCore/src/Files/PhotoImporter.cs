@@ -260,7 +260,7 @@ public static class PhotoImporter
 
             // Items that are AlreadyThere, or that have already finished, only advance the
             // progress count.
-            if (item.Status == ImportStatus.Pending)
+            if (item.Status == ImportStatus.Planned)
             {
                 string? partial = null;
                 try

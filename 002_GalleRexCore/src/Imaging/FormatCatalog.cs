@@ -8,9 +8,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Localization = GalleRex.Core.Localization.L;
-
 namespace GalleRex.Core.Imaging;
+
+using Localization = GalleRex.Core.Localization.L;
 
 /// <summary>Information on an image format.</summary>
 public sealed record FormatDescription(

@@ -176,7 +176,7 @@ internal static class EpsDecoder
         return null;
     }
 
-    static SKBitmap Tiff(byte[] data)
+    internal static SKBitmap Tiff(byte[] data)
     {
         using var ms = new MemoryStream(data, writable: false);
         // OnLoad reads all pixels during Create, so the frame stays usable after the stream is

@@ -16,7 +16,7 @@ namespace GalleRex.Core.Imaging.Decoders;
 /// (Windows.Data.Pdf.PdfDocument). Die Schnittstelle wird hier gezielt per COM-Aufruf
 /// genutzt, ohne dass die Windows-SDK-Projektion referenziert werden muss.
 /// </summary>
-internal static class PdfRenderer
+internal static partial class PdfRenderer
 {
     // ---- P/Invoke auf die Windows-Runtime -------------------------------
     [DllImport("combase.dll")] private static extern int RoInitialize(int initType);

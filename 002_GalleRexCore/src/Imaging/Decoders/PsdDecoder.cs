@@ -80,7 +80,7 @@ internal static class PsdDecoder
 
         // Farbtabelle (Indexed)
         long pos = 26;
-        uint palLen = Bytes.U32BE(d, pos);
+        long palLen = Bytes.U32BE(d, pos);
         byte[] palette = null;
         // A palette is kept only when at least 768 bytes are present. It holds three planes of 256
         // entries, red, green then blue, read later at idx, 256+idx and 512+idx.
