@@ -18,6 +18,7 @@ public partial class VariantEditor : UserControl
         // Because SelectedValuePath is Key, the selected value is the enum itself, while the
         // display name is shown.
         FormatCombo.ItemsSource = Enum.GetValues<OutputFormat>().Select(f => new KeyValuePair<OutputFormat, string>(f, OutputFormatInfo.DisplayName(f))).ToList();
+        AspectCombo.ItemsSource = new[] { "", "1:1", "4:3", "3:2", "16:9", "9:16" };
     }
 
     private void OnSourceUpdated(object? sender, System.Windows.Data.DataTransferEventArgs e) => Changed?.Invoke(this, EventArgs.Empty);
