@@ -8,7 +8,7 @@ namespace GalleRex.Core.Export;
 /// <summary>Ein Export-Profil mit einer oder mehreren Ausgabevarianten.</summary>
 public sealed class ExportProfile
 {
-    public Guid Id { get; set; }
+    public Guid Id { get; set; } = Guid.NewGuid();
     public string Name { get; set; }
     public string? Notes { get; set; }
     /// <summary>Zielordner; null/leer = Ordner des Quellbildes. Umgebungsvariablen wie %UserProfile% werden aufgelöst.</summary>

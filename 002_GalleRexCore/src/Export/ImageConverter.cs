@@ -143,7 +143,12 @@ public static class ImageConverter
             case ConvertFormat.WebpLossless:
                 return ImageEncoder.Encode(bmp, OutputFormat.WebpLossless, 100, true, o.Background);
         }
+        return EncodeWithWic(bmp, o);
+    }
 
+    /// <summary>Own method, so that JPEG/PNG/WebP run where the WPF assemblies are absent.</summary>
+    private static unsafe byte[] EncodeWithWic(SKBitmap bmp, ConvertOptions o)
+    {
         // BMP/TIFF über WIC
         bool opaqueOut = o.Format == ConvertFormat.Bmp || ImageOps.IsFullyOpaque(bmp);
         using SKBitmap? flat = opaqueOut && !ImageOps.IsFullyOpaque(bmp)
