@@ -29,7 +29,7 @@ public sealed class ImportItem
     public long Size { get; init; }
     /// <summary>
     /// Plan sets AlreadyThere for files to skip and otherwise leaves the initial value. Run copies
-    /// only Pending items and sets Done or Failed.
+    /// only Planned items and sets Done or Failed.
     /// </summary>
     public ImportStatus Status { get; set; }
     /// <summary>
