@@ -39,7 +39,7 @@ public sealed partial class ScreenRecorder : IDisposable
     private readonly string _path, _tmpPath;
     private readonly RecorderOptions _o;
 
-    private Thread _thread;
+    private Thread? _thread;
     private readonly Stopwatch _clock = new();
     private volatile bool _stop;
     private volatile bool _paused;
@@ -55,8 +55,8 @@ public sealed partial class ScreenRecorder : IDisposable
     /// <summary>True, if the recording captures the audio source selected in the options.</summary>
     public bool HasAudio { get; private set; }
     /// <summary>Shown after the recording when the selected audio source could not be recorded.</summary>
-    public string AudioWarning { get; private set; }
-    public Exception Error { get; private set; }
+    public string? AudioWarning { get; private set; }
+    public Exception? Error { get; private set; }
 
     /// <summary>Recorded duration — paused time excluded.</summary>
     public TimeSpan Elapsed
@@ -238,7 +238,7 @@ public sealed partial class ScreenRecorder : IDisposable
         return framesWritten + frames;
     }
 
-    private unsafe void CopyFrame(FrameGrabber g, SKBitmap scaled, byte* dst)
+    private unsafe void CopyFrame(FrameGrabber g, SKBitmap? scaled, byte* dst)
     {
         var dstStride = OutputWidth * 4;
         // Without scaling, the output is the area rounded down to even numbers. Copying only
@@ -280,7 +280,7 @@ public sealed partial class ScreenRecorder : IDisposable
     }
 
     /// <summary>Captures one desktop region top-down as 32-bit BGRA.</summary>
-    private sealed class FrameGrabber : IDisposable
+    internal sealed class FrameGrabber : IDisposable
     {
         private readonly PixelRect _r;
         private IntPtr _screenDc, _memDc, _dib, _old;

@@ -6,6 +6,7 @@
  * when asking for factories and interfaces.
  */
 using System.Runtime.InteropServices;
+using SkiaSharp;
 
 namespace GalleRex.Core.Imaging;
 
@@ -54,4 +55,80 @@ private static nint Factory(string cls, System.Guid iid)
 
 static System.Guid IID_IOcrEngineStatics = new System.Guid("5bffa85a-3384-3540-9940-699120d428a8"), IID_ISoftwareBitmapStatics = new System.Guid("df0385db-672f-4a9d-806e-c2442f343e86"), IID_ICryptographicBufferStatics = new System.Guid("320b7e22-3cb0-4cdf-8663-1d28910065eb"), IID_IAsyncInfo = new System.Guid("00000036-0000-0000-c000-000000000046");
 const int BitmapPixelFormatBgra8 = 87;
+
+/// <summary>
+/// Reads the text in the bitmap with the recognizer for the user's profile languages; null when
+/// Windows has no recognizer for any of them.
+/// </summary>
+public static unsafe OcrOutcome? Recognize(SKBitmap bitmap)
+{
+    // S_FALSE or a thread already in another apartment both leave the runtime usable.
+    RoInitialize(1);
+    nint engines = 0, engine = 0, buffers = 0, buffer = 0, bitmaps = 0, soft = 0, op = 0, result = 0, language = 0, text, name;
+    try
+    {
+        // IOcrEngineStatics::TryCreateFromUserProfileLanguages (slot 10) gives no engine, not an
+        // error, when no language is installed.
+        engines = Factory("Windows.Media.Ocr.OcrEngine", IID_IOcrEngineStatics);
+        Check(((delegate* unmanaged<nint, nint*, int>)V(engines)[10])(engines, &engine));
+        if (engine == 0) return null;
+
+        // The pixels go as tightly packed BGRA8 rows: CryptographicBuffer.CreateFromByteArray
+        // (slot 9) wraps them in an IBuffer, SoftwareBitmap.CreateCopyFromBuffer (slot 9) copies
+        // that into a bitmap.
+        int w = bitmap.Width, h = bitmap.Height;
+        var pixels = new byte[w * h * 4];
+        fixed (byte* p = pixels)
+        {
+            using (var source = bitmap.PeekPixels())
+                source.ReadPixels(new SKImageInfo(w, h, SKColorType.Bgra8888, SKAlphaType.Premul), (nint)p, w * 4, 0, 0);
+            buffers = Factory("Windows.Security.Cryptography.CryptographicBuffer", IID_ICryptographicBufferStatics);
+            Check(((delegate* unmanaged<nint, uint, byte*, nint*, int>)V(buffers)[9])(buffers, (uint)pixels.Length, p, &buffer));
+        }
+        bitmaps = Factory("Windows.Graphics.Imaging.SoftwareBitmap", IID_ISoftwareBitmapStatics);
+        Check(((delegate* unmanaged<nint, nint, int, int, int, nint*, int>)V(bitmaps)[9])(bitmaps, buffer, BitmapPixelFormatBgra8, w, h, &soft));
+
+        // IOcrEngine::RecognizeAsync (slot 6), then IAsyncOperation::GetResults (slot 8).
+        Check(((delegate* unmanaged<nint, nint, nint*, int>)V(engine)[6])(engine, soft, &op));
+        Await(op);
+        Check(((delegate* unmanaged<nint, nint*, int>)V(op)[8])(op, &result));
+        // IOcrResult::get_Text (slot 8); IOcrEngine::get_RecognizerLanguage (slot 7) and
+        // ILanguage::get_DisplayName (slot 7).
+        Check(((delegate* unmanaged<nint, nint*, int>)V(result)[8])(result, &text));
+        var read = ReadHString(text);
+        Check(((delegate* unmanaged<nint, nint*, int>)V(engine)[7])(engine, &language));
+        Check(((delegate* unmanaged<nint, nint*, int>)V(language)[7])(language, &name));
+        return new OcrOutcome(read, ReadHString(name));
+    }
+    finally
+    {
+        Release(language); Release(result); Release(op); Release(soft); Release(bitmaps);
+        Release(buffer); Release(buffers); Release(engine); Release(engines);
+    }
+}
+
+/// <summary>
+/// Waits for a Windows Runtime operation through its IAsyncInfo: get_Status (slot 7) until it
+/// leaves Started (0); Completed (1) returns, Canceled or Error rethrows get_ErrorCode (slot 8).
+/// </summary>
+private static unsafe void Await(nint operation)
+{
+    Check(Marshal.QueryInterface(operation, in IID_IAsyncInfo, out var info));
+    try
+    {
+        int status;
+        while (true)
+        {
+            Check(((delegate* unmanaged<nint, int*, int>)V(info)[7])(info, &status));
+            if (status != 0) break;
+            Thread.Sleep(5);
+        }
+        if (status == 1) return;
+        int hr;
+        Check(((delegate* unmanaged<nint, int*, int>)V(info)[8])(info, &hr));
+        // A canceled operation carries no error code; E_ABORT stands in for it.
+        Check(hr < 0 ? hr : unchecked((int)0x80004004));
+    }
+    finally { Release(info); }
+}
 }

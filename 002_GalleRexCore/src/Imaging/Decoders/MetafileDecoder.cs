@@ -9,6 +9,7 @@
  */
 using System.Runtime.InteropServices;
 using GalleRex.Core.Localization;
+using static GalleRex.Core.Capture.Native;
 
 namespace GalleRex.Core.Imaging.Decoders;
 
@@ -103,38 +104,6 @@ internal static class MetafileDecoder
 
     [DllImport("gdi32.dll")]
     private static extern bool PlayEnhMetaFile(nint hdc, nint hemf, ref RECT lpRect);
-
-    [DllImport("gdi32.dll")]
-    private static extern nint CreateCompatibleDC(nint hdc);
-
-    [DllImport("gdi32.dll")]
-    private static extern bool DeleteDC(nint hdc);
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct BITMAPINFOHEADER
-    {
-        public int biSize;
-        public int biWidth;
-        public int biHeight;
-        public short biPlanes;
-        public short biBitCount;
-        public int biCompression;
-        public int biSizeImage;
-        public int biXPelsPerMeter;
-        public int biYPelsPerMeter;
-        public int biClrUsed;
-        public int biClrImportant;
-    }
-
-    [DllImport("gdi32.dll")]
-    private static extern nint CreateDIBSection(nint hdc, ref BITMAPINFOHEADER pbmi, uint usage,
-        out nint bits, nint hSection, uint offset);
-
-    [DllImport("gdi32.dll")]
-    private static extern nint SelectObject(nint hdc, nint h);
-
-    [DllImport("gdi32.dll")]
-    private static extern bool DeleteObject(nint h);
 
     [DllImport("gdi32.dll")]
     private static extern bool GdiFlush();
