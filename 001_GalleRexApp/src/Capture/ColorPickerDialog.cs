@@ -42,7 +42,7 @@ public sealed class ColorPickerDialog : Windows.SmallDialog
             FontSize = 18,
             FontWeight = FontWeights.SemiBold,
         });
-        text.Children.Add(Text(L.F("Bildschirmpunkt {0}, {1}", x, y), secondary: true));
+        text.Children.Add(Text(L.F("Bildschirmpunkt {0}, {1}", x, y), small: true));
         head.Children.Add(text);
         panel.Children.Add(head);
 

@@ -82,7 +82,7 @@ public abstract class MultiImageDialog : SmallDialog
 
         _go = MakeButton(goText, async (_, _) => await GoAsync());
         panel.Children.Add(ButtonRow(_go,
-            MakeButton(L.T("Schliessen"), (_, _) => Close(), accent: false, defWin: false, cancel: true)));
+            MakeButton(L.T("Schliessen"), (_, _) => Close(), accent: false, isDefault: false, isCancel: true)));
         Content = panel;
     }
 

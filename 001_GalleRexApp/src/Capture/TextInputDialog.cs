@@ -21,7 +21,7 @@ public sealed class TextInputDialog : SmallDialog
     private TextInputDialog(string initial) : base(L.T("Text"))
     {
         var panel = new StackPanel { Margin = new Thickness(16) };
-        panel.Children.Add(Text(L.T("Text (Enter = neue Zeile, Strg+Enter = übernehmen):"), autoWrap: true, topMargin: 0));
+        panel.Children.Add(Text(L.T("Text (Enter = neue Zeile, Strg+Enter = übernehmen):"), top: 0));
         _box = new TextBox
         {
             Text = initial,

@@ -58,7 +58,7 @@ public sealed class DateToolsDialog : SmallDialog
 
         panel.Children.Add(rename);
         panel.Children.Add(renameRow);
-        panel.Children.Add(Indent(Text(L.T("Bilder ohne Aufnahmedatum bleiben unverändert; gleiche Zeitpunkte erhalten «(2)», «(3)» …"), muted: true, top: 4)));
+        panel.Children.Add(Indent(Text(L.T("Bilder ohne Aufnahmedatum bleiben unverändert; gleiche Zeitpunkte erhalten «(2)», «(3)» …"), small: true, top: 4)));
 
         var fileDate = new RadioButton { Content = L.T("Dateidatum auf Aufnahmedatum setzen"), GroupName = "dt", Margin = new Thickness(0, 14, 0, 0) };
         var created = new CheckBox { Content = L.T("Auch das Erstelldatum setzen"), IsChecked = true, Margin = new Thickness(26, 6, 0, 0) };
@@ -81,7 +81,7 @@ public sealed class DateToolsDialog : SmallDialog
             shiftRow.Children.Add(new TextBlock { Text = unit, VerticalAlignment = VerticalAlignment.Center });
         }
         // Starts empty; Refresh fills in its text.
-        Border preview = Indent(Text("", muted: true, top: 4));
+        Border preview = Indent(Text("", small: true, top: 4));
 
         var moveFileDate = new CheckBox { Content = L.T("Dateidatum ebenfalls verschieben"), Margin = new Thickness(26, 6, 0, 0) };
 
@@ -126,7 +126,7 @@ public sealed class DateToolsDialog : SmallDialog
         panel.Children.Add(shiftRow);
         panel.Children.Add(preview);
         panel.Children.Add(moveFileDate);
-        panel.Children.Add(Indent(Text(L.T("Geändert werden nur die Datumsfelder im EXIF-Block; die Bilddaten bleiben unverändert."), muted: true, top: 2)));
+        panel.Children.Add(Indent(Text(L.T("Geändert werden nur die Datumsfelder im EXIF-Block; die Bilddaten bleiben unverändert."), small: true, top: 2)));
         // This call sets the initial enabled states and preview text, because the handlers were
         // attached after rename was checked and fire only on later changes.
         Refresh();
@@ -154,8 +154,8 @@ public sealed class DateToolsDialog : SmallDialog
                 }
                 // Setting DialogResult closes the dialog and makes ShowDialog return true.
                 DialogResult = true;
-            }, primary: true, isDefault: true),
-            MakeButton(L.T("Abbrechen"), (_, _) => Close(), cancel: true)));
+            }, accent: true, isDefault: true),
+            MakeButton(L.T("Abbrechen"), (_, _) => Close(), isCancel: true)));
 
         Content = panel;
     }

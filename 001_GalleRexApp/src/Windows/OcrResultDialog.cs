@@ -30,7 +30,7 @@ public sealed class OcrResultDialog : SmallDialog
         panel.Children.Add(Text(result.Language is { } lang
                 ? L.F("Erkannt mit der Windows-Texterkennung ({0}). Bitte prüfen – Erkennungsfehler sind möglich.", lang)
                 : L.T("Erkannt mit der Windows-Texterkennung. Bitte prüfen – Erkennungsfehler sind möglich."),
-            muted: true, top: 4));
+            small: true, top: 4));
 
         var box = new TextBox
         {
@@ -57,8 +57,8 @@ public sealed class OcrResultDialog : SmallDialog
                 // true.
                 if (box.Text.Length > 0) System.Windows.Clipboard.SetText(box.Text);
                 DialogResult = true;
-            }, primary: true, isDefault: true),
-            MakeButton(L.T("Schliessen"), (_, _) => Close(), cancel: true)));
+            }, accent: true, isDefault: true),
+            MakeButton(L.T("Schliessen"), (_, _) => Close(), isCancel: true)));
 
         Content = panel;
         // Focus moves once the window has loaded, so typing goes straight into the text.

@@ -48,7 +48,7 @@ public sealed class UpdateDialog : SmallDialog {
         StackPanel panel = new() { Margin = new Thickness(18) };
         panel.Children.Add(new TextBlock { Text = L.F("GalleRex {0} ist verfügbar.", release.Version.ToString(3)),
             FontWeight = FontWeights.SemiBold, FontSize = 15 });
-        panel.Children.Add(Text(L.F("Installiert ist Version {0}.", AppInfo.VersionText), muted: true));
+        panel.Children.Add(Text(L.F("Installiert ist Version {0}.", AppInfo.VersionText), small: true));
         if (!string.IsNullOrWhiteSpace(release.Notes)) {
             panel.Children.Add(Text(L.T("Neu in dieser Version:"), bottom: 12));
             panel.Children.Add(new TextBox {
@@ -74,11 +74,11 @@ public sealed class UpdateDialog : SmallDialog {
 
         // Maximum is 1, so the download reports fractions, for example 0.5 for half the file.
         _progress = new ProgressBar { Height = 6, Minimum = 0, Maximum = 1, Margin = new Thickness(0, 12, 0, 0), Visibility = Visibility.Collapsed };
-        _status = Text("", muted: true);
+        _status = Text("", small: true);
         panel.Children.Add(_progress);
         panel.Children.Add(_status);
 
-        _install = MakeButton(_portable ? L.T("Herunterladen") : L.T("Herunterladen und installieren"), (_, _) => InstallAsync(), primary: true, apply: true);
+        _install = MakeButton(_portable ? L.T("Herunterladen") : L.T("Herunterladen und installieren"), (_, _) => InstallAsync(), accent: true, isDefault: true);
         _install.IsEnabled = _asset is not null;
         _later = MakeButton(L.T("Später"), (_, _) => Close(), false, false, true);
         List<Button> buttons = [_install, _later];
