@@ -27,7 +27,7 @@ public sealed class NaturalComparer : IComparer<string>
 
 public static class BitmapConvert
 {
-    public static System.Windows.Media.Imaging.BitmapSource ToBitmapSource(SkiaSharp.SKBitmap bmp)
+    public static System.Windows.Media.Imaging.BitmapSource ToBitmapSource(this SkiaSharp.SKBitmap bmp)
     {
         // Opaque bitmaps use Bgr32 so the fourth byte is ignored; all others use premultiplied
         // Pbgra32, and the Skia pixels are read in BGRA order with the bitmap's own row stride.
