@@ -716,13 +716,13 @@ public sealed class CaptureEditorWindow : Window
             using var final = Compose();
             if (_savedPath == null)
             {
-                _savedPath = CaptureService.SaveAuto(final, _title, CaptureMode.Region);
+                _savedPath = CaptureService.SaveAuto(final, _title, _modeName);
             }
             else
             {
                 if (MessageBox.Show(this, L.F("«{0}» mit dem aktuellen Stand ersetzen?", Path.GetFileName(_savedPath)), L.T("Speichern"), MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
                 var fmt = CaptureOutputs.FormatFromExtension(_savedPath, App.Settings.Capture.Format);
-                CaptureOutputs.SaveImage(final, _savedPath, fmt, App.Settings.Capture.Quality);
+                CaptureOutputs.SaveImage(final, _savedPath, fmt, App.Settings.Capture.Quality, overwrite: true);
             }
             _modified = false; UpdateTitle();
             _hint.Text = L.T("Gespeichert: ") + _savedPath;
@@ -746,8 +746,8 @@ public sealed class CaptureEditorWindow : Window
         {
             using var final = Compose();
             if (Path.GetExtension(dlg.FileName).Equals(".pdf", StringComparison.OrdinalIgnoreCase))
-                CaptureOutputs.SavePdf(new[] { final }, dlg.FileName, PdfPageSize.Original, filename: Path.GetFileNameWithoutExtension(dlg.FileName));
-            else CaptureOutputs.SaveImage(final, dlg.FileName, CaptureOutputs.FormatFromExtension(dlg.FileName, prefs.Format), prefs.Quality);
+                CaptureOutputs.SavePdf(new[] { final }, dlg.FileName, PdfPageSize.Original, overwrite: true, title: Path.GetFileNameWithoutExtension(dlg.FileName));
+            else CaptureOutputs.SaveImage(final, dlg.FileName, CaptureOutputs.FormatFromExtension(dlg.FileName, prefs.Format), prefs.Quality, overwrite: true);
             _savedPath = dlg.FileName; _modified = false; UpdateTitle();
             _hint.Text = L.T("Gespeichert: ") + _savedPath;
         }
@@ -791,7 +791,7 @@ public sealed class CaptureEditorWindow : Window
     {
         var composed = Compose();
         string name = _savedPath ?? _sourceFile ?? Path.Combine(App.Settings.Capture.SaveFolder, SuggestedName() + ".png");
-        new GalleRex.App.Windows.ExportWindow(composed, name, adaptSave: true, defaultName: L.T("Aufnahme")) { Owner = this }.ShowDialog();
+        new GalleRex.App.Windows.ExportWindow(composed, name, ownsSource: true, note: L.T("Aufnahme")) { Owner = this }.ShowDialog();
     }
 
     private void ShowInSollavo()

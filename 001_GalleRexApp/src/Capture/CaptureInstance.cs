@@ -115,8 +115,8 @@ internal static class CaptureInstance
                 {
                     var capture = CaptureService.Instance;
                     if (capture == null) return;
-                    if (cmd == Show) capture.ShowPanel(openDialog: true);
-                    else if (cmd == ShowQuiet) capture.ShowPanel(openDialog: false);
+                    if (cmd == Show) capture.ShowPanel(activate: true);
+                    else if (cmd == ShowQuiet) capture.ShowPanel(activate: false);
                 });
             }
             catch

@@ -6,7 +6,6 @@
  */
 using System.IO;
 using System.Runtime.InteropServices;
-using GalleRex.App.Dialogs;
 using GalleRex.App.Services;
 using GalleRex.Core.Capture;
 using GalleRex.Core.Export;
@@ -51,7 +50,7 @@ public static class CaptureOutputs
     }
 
     /// <summary>Format eines Bildes aus der Dateiendung ableiten (unbekannte Endungen → <paramref name="fallback"/>).</summary>
-    public static OutputFormat FormatFromExtension(string path, OutputFormat fallback)
+    public static OutputFormat FormatFromExtension(string path, OutputFormat fallback = OutputFormat.Png)
     {
         // Matching is case-insensitive. For "a.WEBP", a Jpeg fallback gives WebpLossless and a
         // Webp fallback stays Webp. No extension or an unknown one returns the fallback.

@@ -336,7 +336,7 @@ public sealed class CaptureService : IDisposable
         PixelRect vs = GalleRex.Core.Capture.ScreenCapture.VirtualScreen;
         using var screen = GalleRex.Core.Capture.ScreenCapture.Capture(vs, false);
         var sel = new RegionSelectWindow(screen, vs, SelectKind.Point, null, 800, 600,
-            showMagnifier: true);
+            loupe: true);
         return sel.ShowDialog() == true && sel.ResultPoint is { } p
             ? (p.X, p.Y, sel.ResultColor) : null;
     }
@@ -424,7 +424,7 @@ public sealed class CaptureService : IDisposable
                     break;
 
                 case CaptureOutput.File:
-                    string path = SaveAuto(r.Image, r.WindowTitle, r.Mode);
+                    string path = SaveAuto(r.Image, r.WindowTitle, CaptureSettings.ModeName(r.Mode));
                     Notify(L.T("Aufnahme gespeichert"), path, () => ShowInExplorer(path));
                     break;
 
@@ -438,7 +438,7 @@ public sealed class CaptureService : IDisposable
                         ;
                     string? err = CaptureOutputs.Email(
                         new[] { CaptureOutputs.TempAttachment(r.Image, name) },
-                        L.T(""));
+                        L.T(""), nint.Zero);
                     if (err is not null)
                         System.Windows.MessageBox.Show(err, "GalleRex",
                             System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
@@ -460,11 +460,11 @@ public sealed class CaptureService : IDisposable
     /// Speichert die Aufnahme im eingestellten Ordner unter dem nächsten Namen
     /// aus der Namensvorlage und erhöht danach den Zähler.
     /// </summary>
-    public static string SaveAuto(SKBitmap img, string? title, CaptureMode mode)
+    public static string SaveAuto(SKBitmap img, string? title, string? modeName)
     {
         string path = CaptureNaming.NextPath(S.SaveFolder, S.NameTemplate, OutputFormatInfo.Extension(S.Format),
-            S.Counter, title, CaptureSettings.ModeName(mode));
-        CaptureOutputs.SaveImage(img, path, S.Format, S.Quality, metadata: false);
+            S.Counter, title, modeName);
+        CaptureOutputs.SaveImage(img, path, S.Format, S.Quality);
         S.Counter++;
         App.Settings.Save();
         return path;

@@ -38,7 +38,7 @@ public sealed class TrayIcon : IDisposable
         _icon.MouseClick += (_, e) =>
         {
             if (e.Button == WinForms.MouseButtons.Left)
-                _svc.ShowPanel(athand: true);
+                _svc.ShowPanel(activate: true);
             else if (e.Button == WinForms.MouseButtons.Right)
                 ShowMenu();
         };
@@ -75,7 +75,7 @@ public sealed class TrayIcon : IDisposable
         Add(_svc.Recorder.IsRecording ? L.T("Aufnahme stoppen") : L.T("Bildschirmvideo aufnehmen …"),
             _svc.Recorder.Toggle, string.IsNullOrEmpty(rk) ? null : HotkeyManager.Display(rk));
         menu.Items.Add(new Separator());
-        Add(L.T("Aufnahmeleiste zeigen"), () => _svc.ShowPanel(athand: true));
+        Add(L.T("Aufnahmeleiste zeigen"), () => _svc.ShowPanel(activate: true));
         Add(L.T("GalleRex öffnen"), () => CaptureService.ShowMainWindow());
         Add(L.T("Einstellungen …"), () => new CaptureSettingsWindow().ShowDialog());
         menu.Items.Add(new Separator());
