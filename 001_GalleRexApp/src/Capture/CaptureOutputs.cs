@@ -6,7 +6,6 @@
  */
 using System.IO;
 using System.Runtime.InteropServices;
-using GalleRex.App.Dialogs;
 using GalleRex.App.Services;
 using GalleRex.Core.Capture;
 using GalleRex.Core.Export;

@@ -178,3 +178,6 @@ public sealed class DateToolsDialog : SmallDialog
     /// </summary>
     internal static int? Spin(TextBox b) => int.TryParse(b.Text.Trim(), out var v) && v is >= 0 and <= 100_000 ? v : null;
 }
+
+/// <summary>Which of the three date tools the dialog chose.</summary>
+public enum DateToolMode { RenameByDate, SetFileDate, Shift }

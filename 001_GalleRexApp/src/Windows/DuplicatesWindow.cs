@@ -6,7 +6,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using GalleRex.App.Services;
-using GalleRex.App.Theming;
 using GalleRex.Core.Export;
 using GalleRex.Core.Files;
 using GalleRex.Core.Imaging;

@@ -15,7 +15,6 @@ using System.Windows.Input;
 
 
 using GalleRex.App.Services;
-using GalleRex.App.Theme;
 using GalleRex.App.Models;
 
 using GalleRex.Core.Files;
