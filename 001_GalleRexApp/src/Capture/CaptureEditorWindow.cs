@@ -736,7 +736,7 @@ public sealed class CaptureEditorWindow : Window
         var dlg = new SaveFileDialog
         {
             Filter = "PNG|*.png|JPEG|*.jpg|WebP|*.webp|PDF-Dokument|*.pdf",
-            FilterIndex = prefs.Format == OutputFormat.Jpeg ? 2 : prefs.Format is OutputFormat.WebP or OutputFormat.Avif ? 3 : 1,
+            FilterIndex = prefs.Format == OutputFormat.Jpeg ? 2 : prefs.Format is OutputFormat.WebpLossy or OutputFormat.WebpLossless ? 3 : 1,
             FileName = SuggestedName(),
             InitialDirectory = _sourceFile != null ? Path.GetDirectoryName(_sourceFile) : (Directory.Exists(prefs.SaveFolder) ? prefs.SaveFolder : null),
             OverwritePrompt = true
@@ -746,7 +746,7 @@ public sealed class CaptureEditorWindow : Window
         {
             using var final = Compose();
             if (Path.GetExtension(dlg.FileName).Equals(".pdf", StringComparison.OrdinalIgnoreCase))
-                CaptureOutputs.SavePdf(new[] { final }, dlg.FileName, PdfPageSize.Original, filename: Path.GetFileNameWithoutExtension(dlg.FileName));
+                CaptureOutputs.SavePdf(new[] { final }, dlg.FileName, PdfPageSize.ImageSize, filename: Path.GetFileNameWithoutExtension(dlg.FileName));
             else CaptureOutputs.SaveImage(final, dlg.FileName, CaptureOutputs.FormatFromExtension(dlg.FileName, prefs.Format), prefs.Quality);
             _savedPath = dlg.FileName; _modified = false; UpdateTitle();
             _hint.Text = L.T("Gespeichert: ") + _savedPath;

@@ -58,7 +58,7 @@ public static class CaptureOutputs
         {
             ".png" => OutputFormat.Png,
             ".jpg" or ".jpeg" => OutputFormat.Jpeg,
-            ".webp" => fallback is OutputFormat.Webp or OutputFormat.WebpLossless ? fallback : OutputFormat.WebpLossless,
+            ".webp" => fallback is OutputFormat.WebpLossy or OutputFormat.WebpLossless ? fallback : OutputFormat.WebpLossless,
             _ => fallback,
         };
     }

@@ -69,7 +69,7 @@ public sealed class CaptureSettings
 
     public int VideoFps { get; set; } = 20;
 
-    public VideoQuality VideoQuality { get; set; } = VideoQuality.Balanced;
+    public VideoQuality VideoQuality { get; set; } = VideoQuality.Medium;
 
     public bool VideoCursor { get; set; } = true;
 
@@ -94,7 +94,7 @@ public sealed class CaptureSettings
     /// <summary>Verhalten beim Schließen des Editors mit ungespeicherten Änderungen.</summary>
     public UnsavedCloseAction EditorUnsavedClose { get; set; }
 
-    public IconSizeLevel IconSize { get; set; } = IconSizeLevel.Normal;
+    public IconSizeLevel IconSize { get; set; } = IconSizeLevel.Mittel;
 
     public IconSet IconSet { get; set; }
 

@@ -304,7 +304,7 @@ internal sealed class EditorSurface : FrameworkElement
         };
         _ed.ApplyProps(a, true);
         if (a is LineAnnotation l)
-            l.Arrow = tool == EditorTool.Line ? ArrowStyle.None : (_ed.ArrowStyle == ArrowStyle.None ? ArrowStyle.Normal : _ed.ArrowStyle);
+            l.Arrow = tool == EditorTool.Line ? ArrowStyle.None : (_ed.ArrowStyle == ArrowStyle.None ? ArrowStyle.End : _ed.ArrowStyle);
         // A dark marker/highlight is invisible; like Snagit, default those to bright yellow.
         if ((a is HighlightAnnotation || a is PenAnnotation pp && pp.Highlighter) &&
             a.Color.Red * 0.299 + a.Color.Green * 0.587 + a.Color.Blue * 0.114 < 140)

@@ -226,10 +226,10 @@ public sealed class PdfDialog : MultiImageDialog
         // PerImageA4.
         _chosen = _size.SelectedIndex switch
         {
-            1 => PdfPageSize.PortraitA4,
-            2 => PdfPageSize.LandscapeA4,
-            3 => PdfPageSize.ImageSized,
-            _ => PdfPageSize.PerImageA4,
+            1 => PdfPageSize.A4Portrait,
+            2 => PdfPageSize.A4Landscape,
+            3 => PdfPageSize.ImageSize,
+            _ => PdfPageSize.A4Auto,
         };
 
         var d = new SaveFileDialog

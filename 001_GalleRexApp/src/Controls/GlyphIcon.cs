@@ -75,7 +75,7 @@ public sealed class GlyphIcon : System.Windows.Controls.Decorator
         double px = Math.Max(6, IconService.IconPixels * (Scale > 0 ? Scale : 1));
         var set = IconService.Set;
         FrameworkElement? visual = null;
-        if (set == IconSet.Colour)
+        if (set == IconSet.Farbig)
         {
             double dpi = VisualTreeHelper.GetDpi(this).DpiScaleX;
             // The bitmap is requested in device pixels while the Image is sized in DIPs; 12 DIP at
@@ -99,7 +99,7 @@ public sealed class GlyphIcon : System.Windows.Controls.Decorator
             {
                 Text = entry.For(set),
                 FontFamily = IconService.FontFamilyFor(set),
-                FontSize = set == IconSet.FluentFonts ? px * 1.1 : px,
+                FontSize = set == IconSet.Modern ? px * 1.1 : px,
                 VerticalAlignment = VerticalAlignment.Center,
                 HorizontalAlignment = HorizontalAlignment.Center,
                 TextAlignment = TextAlignment.Center,

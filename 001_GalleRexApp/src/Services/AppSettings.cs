@@ -128,7 +128,7 @@ public sealed class AppSettings
     /// undefined values with Modern.
     /// </summary>
     public GalleRex.Core.Appearance.IconSet IconSet { get; set; }
-    public GalleRex.Core.Appearance.IconSizeLevel IconSize { get; set; } = GalleRex.Core.Appearance.IconSizeLevel.Medium;
+    public GalleRex.Core.Appearance.IconSizeLevel IconSize { get; set; } = GalleRex.Core.Appearance.IconSizeLevel.Mittel;
     public double MenuFontSize { get; set; } = 12.5;
 
     /// <summary>

@@ -22,7 +22,7 @@ public static class IconService
     private static readonly FontFamily ClassicFamily = new("Segoe UI Symbol");
 
     public static IconSet Set { get; private set; } = IconSet.Modern;
-    public static IconSizeLevel Size { get; private set; } = IconSizeLevel.Medium;
+    public static IconSizeLevel Size { get; private set; } = IconSizeLevel.Mittel;
     public static double MenuFontSize { get; private set; } = 12.5;
 
     public static double IconPixels => IconCatalog.PixelSize(Size);
@@ -30,7 +30,7 @@ public static class IconService
     /// <summary>
     /// Every set except Classic, including Color, uses the modern font family.
     /// </summary>
-    public static FontFamily FontFamilyFor(IconSet set) => set == IconSet.Classic ? ClassicFamily : ModernFamily;
+    public static FontFamily FontFamilyFor(IconSet set) => set == IconSet.Klassisch ? ClassicFamily : ModernFamily;
 
     /// <summary>Programm-Start: Stil + Größe + Menüschrift in die App-Ressourcen.</summary>
     public static void Initialize(IconSet set, IconSizeLevel size, double menuFontSize) => Apply(set, size, menuFontSize);
@@ -40,7 +40,7 @@ public static class IconService
     {
         // Enum values outside the defined members fall back to the defaults instead of being kept.
         Set = Enum.IsDefined(typeof(IconSet), set) ? set : IconSet.Modern;
-        Size = Enum.IsDefined(typeof(IconSizeLevel), size) ? size : IconSizeLevel.Medium;
+        Size = Enum.IsDefined(typeof(IconSizeLevel), size) ? size : IconSizeLevel.Mittel;
         MenuFontSize = IconCatalog.NormalizeMenuFontSize(menuFontSize);
         // Needs a running WPF Application, since Application.Current supplies the resource
         // dictionary.
@@ -66,15 +66,15 @@ public static class IconService
 
     public static string SetName(IconSet set) => set switch
     {
-        IconSet.Classic => L.T("Klassisch (Segoe UI Symbol)"),
-        IconSet.Color => L.T("Farbig (Segoe UI Emoji)"),
+        IconSet.Klassisch => L.T("Klassisch (Segoe UI Symbol)"),
+        IconSet.Farbig => L.T("Farbig (Segoe UI Emoji)"),
         _ => L.T("Modern (Standard)"),
     };
 
     public static string SizeName(IconSizeLevel size) => size switch
     {
-        IconSizeLevel.Small => L.T("Klein"),
-        IconSizeLevel.Large => L.T("Gross"),
+        IconSizeLevel.Klein => L.T("Klein"),
+        IconSizeLevel.Gross => L.T("Gross"),
         _ => L.T("Mittel (Standard)"),
     };
 

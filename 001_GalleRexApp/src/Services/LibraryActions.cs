@@ -31,15 +31,15 @@ public static class LibraryActions
 
     /// <summary>Die Marken in der Reihenfolge des Menüs.</summary>
     public static readonly ColorLabel[] Labels =
-        [ColorLabel.Rot, ColorLabel.Gelb, ColorLabel.Grün, ColorLabel.Blau, ColorLabel.Violett];
+        [ColorLabel.Red, ColorLabel.Yellow, ColorLabel.Green, ColorLabel.Blue, ColorLabel.Purple];
 
     /// <summary>
     /// Every value other than the five coloured labels, including Keine, gets the "no label" text.
     /// </summary>
     public static string LabelName(ColorLabel l) => l switch
     {
-        ColorLabel.Rot => L.T("Rot"), ColorLabel.Gelb => L.T("Gelb"), ColorLabel.Grün => L.T("Grün"),
-        ColorLabel.Blau => L.T("Blau"), ColorLabel.Violett => L.T("Violett"), _ => L.T("Kein Etikett"),
+        ColorLabel.Red => L.T("Rot"), ColorLabel.Yellow => L.T("Gelb"), ColorLabel.Green => L.T("Grün"),
+        ColorLabel.Blue => L.T("Blau"), ColorLabel.Purple => L.T("Violett"), _ => L.T("Kein Etikett"),
     };
 
     /// <summary>
@@ -48,7 +48,7 @@ public static class LibraryActions
     /// </summary>
     public static string LabelKey(ColorLabel l) => l switch
     {
-        ColorLabel.Rot => "6", ColorLabel.Gelb => "7", ColorLabel.Grün => "8", ColorLabel.Blau => "9",
+        ColorLabel.Red => "6", ColorLabel.Yellow => "7", ColorLabel.Green => "8", ColorLabel.Blue => "9",
         _ => "",
     };
 
@@ -56,7 +56,7 @@ public static class LibraryActions
     /// The brush is looked up by the resource key "Label" plus the enum name, for example
     /// "LabelRot". Keine gives null, and so does a missing or non-brush resource.
     /// </summary>
-    public static Brush? LabelBrush(ColorLabel l) => l == ColorLabel.Keine ? null
+    public static Brush? LabelBrush(ColorLabel l) => l == ColorLabel.None ? null
         : Application.Current.TryFindResource("Label" + l) as Brush;
 
     /// <summary>Setzt die Marke auf genau diese Bilder; liefert die gesetzte
@@ -67,7 +67,7 @@ public static class LibraryActions
         if (items.Count == 0) return label;
         // Toggle rule: if all three selected items are already Gelb and Gelb is clicked, every
         // item becomes Keine. A mixed selection is set to Gelb throughout.
-        if (label != ColorLabel.Keine && items.All(i => i.Label == label)) label = ColorLabel.Keine;
+        if (label != ColorLabel.None && items.All(i => i.Label == label)) label = ColorLabel.None;
         foreach (var it in items)
         {
             // Both the in-memory item and the metadata store are updated, so the card shows the
@@ -88,10 +88,10 @@ public static class LibraryActions
         // Clearing first lets the same menu be refilled repeatedly without duplicate entries.
         menu.Items.Clear();
         // Keine comes last, after the coloured labels in Labels order.
-        foreach (var l in Labels.Append(ColorLabel.Keine))
+        foreach (var l in Labels.Append(ColorLabel.None))
         {
             var item = new Ctrl.MenuItem { Header = LabelName(l), InputGestureText = LabelKey(l) };
-            if (l != ColorLabel.Keine)
+            if (l != ColorLabel.None)
             {
                 // Ein Punkt in der Markenfarbe — gilt für alle Oberflächendesigns.
                 var dot = new Ellipse();

@@ -332,8 +332,8 @@ public sealed class AssociationWizard : SmallDialog
             return scope;
         try
         {
-            ShellRegistration.For(RegistrationScope.User).Register(_exe, null);
-            return RegistrationScope.User;
+            ShellRegistration.For(RegistrationScope.CurrentUser).Register(_exe, null);
+            return RegistrationScope.CurrentUser;
         }
         catch (Exception ex)
         {

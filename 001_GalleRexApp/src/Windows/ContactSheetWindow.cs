@@ -704,7 +704,7 @@ public sealed class ContactSheetWindow : Window
                 bitmaps.Add(skBitmap);
             }
             var landscape = o.PageWidth > o.PageHeight;
-            var size = landscape ? GalleRex.Core.Capture.PdfPageSize.A4Landscape : GalleRex.Core.Capture.PdfPageSize.A4;
+            var size = landscape ? GalleRex.Core.Capture.PdfPageSize.A4Landscape : GalleRex.Core.Capture.PdfPageSize.A4Portrait;
             // Encoding and file writes run off the UI thread. The PDF goes to a temporary file
             // first and is then moved over the target, so a failed write leaves an existing target
             // file unchanged.

@@ -633,11 +633,11 @@ public partial class EditorWindow
         switch (Path.GetExtension(path).ToLowerInvariant())
         {
             case ".png":
-                return ImageEncoder.Encode(bmp, OutputFormat.PNG, 100, true, SKColors.White);
+                return ImageEncoder.Encode(bmp, OutputFormat.Png, 100, true, SKColors.White);
             case ".jpg" or ".jpeg" or ".jfif" or ".jpe":
-                return ImageEncoder.Encode(bmp, OutputFormat.JPEG, 92, false, SKColors.White);
+                return ImageEncoder.Encode(bmp, OutputFormat.Jpeg, 92, false, SKColors.White);
             case ".webp":
-                var webp = ImageOps.HasTransparency(bmp) ? OutputFormat.WebPLossless : OutputFormat.WebP;
+                var webp = ImageOps.HasTransparency(bmp) ? OutputFormat.WebpLossless : OutputFormat.WebpLossy;
                 return ImageEncoder.Encode(bmp, webp, 92, true, SKColors.White);
         }
 

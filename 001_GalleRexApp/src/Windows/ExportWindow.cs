@@ -142,7 +142,7 @@ public sealed partial class ExportWindow : Window
         items.Add(new ProfileOption(L.T("Schnellexport – WebP"), new ExportProfile
         {
             Name = "Schnellexport WebP",
-            Variants = [new ExportVariant { Name = "WebP", Format = OutputFormat.WebP, Quality = 85 }]
+            Variants = [new ExportVariant { Name = "WebP", Format = OutputFormat.WebpLossy, Quality = 85 }]
         }, true));
         ProfileCombo.ItemsSource = items;
         var id = select ?? App.Settings.LastProfileId;

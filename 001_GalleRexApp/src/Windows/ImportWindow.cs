@@ -63,7 +63,7 @@ public sealed class ImportWindow : SmallDialog
     /// Returns -1 when no plan exists yet, so callers can tell "not planned" apart from "nothing
     /// new".
     /// </summary>
-    internal int PlannedNew => _plan?.Count(i => i.Status == ImportStatus.New) ?? -1;
+    internal int PlannedNew => _plan?.Count(i => i.Status == ImportStatus.Planned) ?? -1;
     internal int ImportedCount { get; private set; }
     internal bool IsImporting => _runCts != null;
     internal void StartImport() => Run();
@@ -210,8 +210,8 @@ public sealed class ImportWindow : SmallDialog
     {
         string target = _target.Text.Trim().Trim('"');
         // Without a selection, folders fall back to ByYear and names to KeepOriginal.
-        ImportFolders folders = ((_folders.SelectedItem as ComboBoxItem)?.Tag as ImportFolders?) ?? ImportFolders.ByYear;
-        ImportNames names = ((_names.SelectedItem as ComboBoxItem)?.Tag as ImportNames?) ?? ImportNames.KeepOriginal;
+        ImportFolders folders = ((_folders.SelectedItem as ComboBoxItem)?.Tag as ImportFolders?) ?? ImportFolders.Year;
+        ImportNames names = ((_names.SelectedItem as ComboBoxItem)?.Tag as ImportNames?) ?? ImportNames.Keep;
         return new ImportOptions(target, folders, names);
     }
 
@@ -247,8 +247,8 @@ public sealed class ImportWindow : SmallDialog
         _plan = plan;
         // Only New items are counted, sized and copied; Duplicate items are reported as already
         // imported.
-        var fresh = plan.Where(i => i.Status == ImportStatus.New).ToList();
-        int dup = plan.Count(i => i.Status == ImportStatus.Duplicate);
+        var fresh = plan.Where(i => i.Status == ImportStatus.Planned).ToList();
+        int dup = plan.Count(i => i.Status == ImportStatus.AlreadyThere);
         _summary.Text = plan.Count == 0
             ? T("In der Quelle wurden keine Fotos gefunden.")
             : F("{0} Dateien gefunden: {1} neu ({2}), {3} bereits importiert.",
@@ -264,7 +264,7 @@ public sealed class ImportWindow : SmallDialog
     {
         if (_plan == null || _runCts != null) return;
         // Copies only items planned as New; with none the method returns before saving anything.
-        List<ImportItem> todo = _plan.Where(i => i.Status == ImportStatus.New).ToList();
+        List<ImportItem> todo = _plan.Where(i => i.Status == ImportStatus.Planned).ToList();
         if (todo.Count == 0) return;
         var options = Options();
 
@@ -307,7 +307,7 @@ public sealed class ImportWindow : SmallDialog
         int done = todo.Count(i => i.Status == ImportStatus.Done);
         ImportedCount = done;
         var failed = todo.Where(i => i.Status == ImportStatus.Failed).ToList();
-        int dup = _plan.Count(i => i.Status == ImportStatus.Duplicate);
+        int dup = _plan.Count(i => i.Status == ImportStatus.AlreadyThere);
         _summary.Text = (canceled ? T("Abgebrochen. ") : "")
             + F("{0} Dateien importiert, {1} bereits vorhanden, {2} Fehler.", done, dup, failed.Count);
         // Lists at most eight failed files with their messages.
@@ -429,15 +429,15 @@ public sealed class ImportWindow : SmallDialog
         _target.Text = !string.IsNullOrWhiteSpace(previous.Target)
             ? previous.Target! : App.Settings.Export.OutputDirectory;
 
-        foreach (ImportFolders f in new[] { ImportFolders.ByYear, ImportFolders.ByYearMonth,
-                                            ImportFolders.ByYearMonthDay, ImportFolders.ByYearMonthPerson, ImportFolders.Flat })
+        foreach (ImportFolders f in new[] { ImportFolders.Year, ImportFolders.Month,
+                                            ImportFolders.Day, ImportFolders.None })
             AddChoice(_folders, FolderLabel(f), f);
         Select(_folders, previous.Folders);
         _folders.SelectionChanged += FoldersChanged;
         content.Children.Add(Row(T("Unterordner"), _folders, null, 6));
 
-        foreach (ImportNames n in new[] { ImportNames.KeepOriginal, ImportNames.ByDate,
-                                          ImportNames.ByDateSequence, ImportNames.CameraFilm })
+        foreach (ImportNames n in new[] { ImportNames.Keep, ImportNames.DateOnly,
+                                          ImportNames.DatePrefix })
             AddChoice(_names, NameLabel(n), n);
         Select(_names, previous.Names);
         _names.SelectionChanged += NamesChanged;

@@ -6,13 +6,13 @@ namespace GalleRex.Core.Imaging;
 public enum LosslessOp
 {
     /// <summary>Rotate 90° clockwise.</summary>
-    RotateRight,
+    Rotate90,
     /// <summary>Rotate 90° counter-clockwise.</summary>
-    RotateLeft,
+    Rotate270,
     /// <summary>Rotate 180°.</summary>
     Rotate180,
     /// <summary>Mirror horizontally (left↔right).</summary>
-    FlipHorizontal,
+    FlipH,
     /// <summary>Mirror vertically (top↔bottom).</summary>
     FlipVertical
 }

@@ -6,7 +6,7 @@ public enum RegistrationScope
     /// <summary>No registration found that references our executable.</summary>
     None,
     /// <summary>Per-user (HKCU shadow class) is the current binding.</summary>
-    User,
+    CurrentUser,
     /// <summary>Machine-wide (HKLM owner class) is the current binding.</summary>
     Machine
 }

@@ -271,7 +271,7 @@ public sealed class ShellRegistration
     {
         // The user hive is tried first, and a scope that can't be read is skipped. None with no
         // path means neither hive holds a registration.
-        foreach (var scope in new[] { RegistrationScope.User, RegistrationScope.Machine })
+        foreach (var scope in new[] { RegistrationScope.CurrentUser, RegistrationScope.Machine })
         {
             try
             {
