@@ -82,7 +82,7 @@ public abstract class MultiImageDialog : SmallDialog
 
         _go = MakeButton(goText, async (_, _) => await GoAsync());
         panel.Children.Add(ButtonRow(_go,
-            MakeButton(L.T("Schliessen"), (_, _) => Close(), accent: false, defWin: false, cancel: true)));
+            MakeButton(L.T("Schliessen"), (_, _) => Close(), accent: false, isDefault: false, isCancel: true)));
         Content = panel;
     }
 
@@ -226,10 +226,10 @@ public sealed class PdfDialog : MultiImageDialog
         // PerImageA4.
         _chosen = _size.SelectedIndex switch
         {
-            1 => PdfPageSize.PortraitA4,
-            2 => PdfPageSize.LandscapeA4,
-            3 => PdfPageSize.ImageSized,
-            _ => PdfPageSize.PerImageA4,
+            1 => PdfPageSize.A4Portrait,
+            2 => PdfPageSize.A4Landscape,
+            3 => PdfPageSize.ImageSize,
+            _ => PdfPageSize.A4Auto,
         };
 
         var d = new SaveFileDialog
