@@ -102,6 +102,68 @@ public sealed class ImportWindow : SmallDialog
         box.SelectedIndex = 0;
     }
 
+    /// <summary>A path box of fixed width that takes a folder dropped from Explorer.</summary>
+    private static FrameworkElement Grow(TextBox box, string automationId, string toolTip, Action<string> onDrop)
+    {
+        box.Width = 360;
+        box.ToolTip = toolTip;
+        System.Windows.Automation.AutomationProperties.SetAutomationId(box, automationId);
+        box.AllowDrop = true;
+        // The text box handles text drags itself, so file drops are taken in the preview events.
+        box.PreviewDragOver += (_, e) =>
+        {
+            e.Effects = e.Data.GetDataPresent(DataFormats.FileDrop) ? DragDropEffects.Copy : DragDropEffects.None;
+            e.Handled = true;
+        };
+        box.PreviewDrop += (_, e) =>
+        {
+            if (e.Data.GetData(DataFormats.FileDrop) is string[] { Length: > 0 } paths)
+                onDrop(Directory.Exists(paths[0]) ? paths[0] : Path.GetDirectoryName(paths[0]) ?? paths[0]);
+            e.Handled = true;
+        };
+        return box;
+    }
+
+    private static Button SmallButton(string text, RoutedEventHandler click, string automationId, string toolTip)
+    {
+        var b = new Button { Content = text, ToolTip = toolTip, Padding = new Thickness(8, 1, 8, 1), Margin = new Thickness(6, 0, 0, 0) };
+        System.Windows.Automation.AutomationProperties.SetAutomationId(b, automationId);
+        b.Click += click;
+        return b;
+    }
+
+    private Button MakeButton(string text, RoutedEventHandler click, string? automationId = null, bool isAccent = false)
+    {
+        var b = MakeButton(text, click, accent: isAccent);
+        if (automationId != null) System.Windows.Automation.AutomationProperties.SetAutomationId(b, automationId);
+        return b;
+    }
+
+    /// <summary>The content above the row of buttons; Run adds its button to that row.</summary>
+    private void Show(string title, UIElement content, params Button[] buttons)
+    {
+        Title = title;
+        var panel = new StackPanel { Margin = new Thickness(18) };
+        panel.Children.Add(content);
+        panel.Children.Add(ButtonRow(buttons));
+        Content = panel;
+    }
+
+    private static string FolderLabel(ImportFolders f) => f switch
+    {
+        ImportFolders.Year => T("Jahr (2024)"),
+        ImportFolders.Month => T("Jahr\\Monat (2024\\2024-05)"),
+        ImportFolders.Day => T("Jahr\\Tag (2024\\2024-05-17)"),
+        _ => T("Keine Unterordner"),
+    };
+
+    private static string NameLabel(ImportNames n) => n switch
+    {
+        ImportNames.DateOnly => T("Aufnahmedatum (2024-05-17_143000.jpg)"),
+        ImportNames.DatePrefix => T("Datum + Originalname (2024-05-17_143000_IMG_0001.jpg)"),
+        _ => T("Originalname behalten"),
+    };
+
     private async void FindCards()
     {
         // Die Suche nach Karten läuft in einer Hintergrundaufgabe; erst danach
@@ -427,7 +489,7 @@ public sealed class ImportWindow : SmallDialog
         content.Children.Add(target);
         // Without a saved target, the export output directory is used.
         _target.Text = !string.IsNullOrWhiteSpace(previous.Target)
-            ? previous.Target! : App.Settings.Export.OutputDirectory;
+            ? previous.Target! : App.Settings.LastExportFolder ?? "";
 
         foreach (ImportFolders f in new[] { ImportFolders.Year, ImportFolders.Month,
                                             ImportFolders.Day, ImportFolders.None })
