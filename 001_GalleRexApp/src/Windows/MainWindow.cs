@@ -47,7 +47,7 @@ public sealed class MainWindow : Window
     private readonly TextBlock _status = new() { Margin = new Thickness(10, 4, 10, 4) };
     private readonly ColumnDefinition _treeCol = new();
     private readonly ColumnDefinition _previewCol = new();
-    private readonly UIElement _previewPane;
+    private readonly DockPanel _previewPane = new() { Margin = new Thickness(10) };
     private readonly GridSplitter _previewSplit = new() { Width = 5, HorizontalAlignment = HorizontalAlignment.Stretch };
     private List<Cmd?> _cmds = [];
     /// <summary>All pictures of the shown folder, and those shown: sorted and filtered.</summary>
@@ -87,11 +87,9 @@ public sealed class MainWindow : Window
         };
         _search.TextChanged += (_, _) => ApplyView();
 
-        var previewPanel = new DockPanel { Margin = new Thickness(10) };
         DockPanel.SetDock(_previewInfo, Dock.Bottom);
-        previewPanel.Children.Add(_previewInfo);
-        previewPanel.Children.Add(_preview);
-        _previewPane = previewPanel;
+        _previewPane.Children.Add(_previewInfo);
+        _previewPane.Children.Add(_preview);
 
         var grid = new Grid();
         _treeCol.Width = new GridLength(s.TreeWidth);
@@ -351,8 +349,8 @@ public sealed class MainWindow : Window
             new("ClearRating", L.T("Bewertung entfernen"), ClearRating),
             new("Keywords", L.T("Stichwörter …"), () => { if (LibraryActions.EditKeywords(this, Selected())) ApplyView(); }, "T"),
             new("Rotate", L.T("Verlustfrei drehen"), null, Fill: m => LibraryActions.FillRotateMenu(m, Rotate)),
-            new("RotateLeft", L.T("Links drehen"), () => Rotate(LosslessOp.Rotate270), "L"),
-            new("RotateRight", L.T("Rechts drehen"), () => Rotate(LosslessOp.Rotate90), "R"),
+            new("RotateLeft", L.T("Links drehen"), () => Rotate(LosslessOp.RotateLeft), "L"),
+            new("RotateRight", L.T("Rechts drehen"), () => Rotate(LosslessOp.RotateRight), "R"),
             null,
             new("Rename", L.T("Umbenennen …"), Rename, "F2"),
             new("CopyTo", L.T("Kopieren nach …"), () => CopyOrMove(false)),
