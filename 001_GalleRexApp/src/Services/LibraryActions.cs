@@ -126,10 +126,10 @@ public static class LibraryActions
 
     public static string OpName(LosslessOp? op) => op switch
     {
-        LosslessOp.Rotate90 => L.T("Rechts drehen (90°)"),
-        LosslessOp.Rotate270 => L.T("Links drehen (90°)"),
+        LosslessOp.RotateRight => L.T("Rechts drehen (90°)"),
+        LosslessOp.RotateLeft => L.T("Links drehen (90°)"),
         LosslessOp.Rotate180 => L.T("Um 180° drehen"),
-        LosslessOp.FlipH => L.T("Horizontal spiegeln"),
+        LosslessOp.FlipHorizontal => L.T("Horizontal spiegeln"),
         null => L.T("Nach EXIF-Ausrichtung drehen"),
         _ => L.T("Vertikal spiegeln"),
     };
@@ -137,8 +137,8 @@ public static class LibraryActions
     /// <summary>Tastenkürzel für das Drehmenü (gelten in Karte und Vollbild).</summary>
     public static string OpKey(LosslessOp? op) => op switch
     {
-        LosslessOp.Rotate90 => "R",
-        LosslessOp.Rotate270 => "L",
+        LosslessOp.RotateRight => "R",
+        LosslessOp.RotateLeft => "L",
         _ => "",
     };
 
@@ -156,8 +156,8 @@ public static class LibraryActions
                 InputGestureText = OpKey(op),
             };
             // Only the two 90° rotations get glyph icons.
-            if (op == LosslessOp.Rotate270) GlyphIcon.SetMenuKey(sub, "RotateLeft");
-            else if (op == LosslessOp.Rotate90) GlyphIcon.SetMenuKey(sub, "RotateRight");
+            if (op == LosslessOp.RotateLeft) GlyphIcon.SetMenuKey(sub, "RotateLeft");
+            else if (op == LosslessOp.RotateRight) GlyphIcon.SetMenuKey(sub, "RotateRight");
             // Each handler captures its own op, because a foreach variable is fresh per iteration.
             sub.Click += (_, _) => run(op);
             menu.Items.Add(sub);

@@ -222,8 +222,8 @@ public partial class EditorWindow
     /// </summary>
     private void RotateLeft_Click(object sender, System.Windows.RoutedEventArgs e) { EndCrop(); Apply(new RotateOp(false)); }
     private void RotateRight_Click(object sender, System.Windows.RoutedEventArgs e) { EndCrop(); Apply(new RotateOp(true)); }
-    private void FlipH_Click(object sender, System.Windows.RoutedEventArgs e) { EndCrop(); Apply(new FlipOp(horizontal: true)); }
-    private void FlipV_Click(object sender, System.Windows.RoutedEventArgs e) { EndCrop(); Apply(new FlipOp(horizontal: false)); }
+    private void FlipH_Click(object sender, System.Windows.RoutedEventArgs e) { EndCrop(); Apply(new FlipOp(Horizontal: true)); }
+    private void FlipV_Click(object sender, System.Windows.RoutedEventArgs e) { EndCrop(); Apply(new FlipOp(Horizontal: false)); }
 
     // ----- Zuschnitt ----- //
 

@@ -70,7 +70,7 @@ public sealed class UpdateDialog : SmallDialog {
             ? L.T("Für diese Version gibt es (noch) keine passende Datei. Bitte die Seite auf GitHub öffnen.")
             : _portable
                 ? L.T("Portable Version: Die ZIP-Datei wird heruntergeladen und geprüft. Danach entpacken und den Programmordner ersetzen – der Ordner «Data» mit Ihren Einstellungen bleibt.")
-                : L.T("Das Setup wird heruntergeladen und geprüft; danach schliesst sich GalleRex und die Installation startet. Ihre Einstellungen bleiben erhalten."), muted: true, bottom: 12));
+                : L.T("Das Setup wird heruntergeladen und geprüft; danach schliesst sich GalleRex und die Installation startet. Ihre Einstellungen bleiben erhalten."), small: true, bottom: 12));
 
         // Maximum is 1, so the download reports fractions, for example 0.5 for half the file.
         _progress = new ProgressBar { Height = 6, Minimum = 0, Maximum = 1, Margin = new Thickness(0, 12, 0, 0), Visibility = Visibility.Collapsed };

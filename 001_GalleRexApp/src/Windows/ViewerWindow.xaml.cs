@@ -1126,8 +1126,8 @@ public partial class ViewerWindow : Window
             case Key.Delete: if (_comic != null && !ctrl) ComicReadOnly(); else DeleteCurrent(); break;
             case Key.E: if (_comic != null && !ctrl) ComicReadOnly(); else EditCurrent(); break;
             case Key.M: if (_comic != null && !ctrl) ComicReadOnly(); else ToggleMark(); break;
-            case Key.R: if (ctrl) handled = false; else if (_comic != null) ComicReadOnly(); else Rotate(LosslessOp.Rotate90); break;
-            case Key.L: if (ctrl) handled = false; else if (_comic != null) ComicReadOnly(); else Rotate(LosslessOp.Rotate270); break;
+            case Key.R: if (ctrl) handled = false; else if (_comic != null) ComicReadOnly(); else Rotate(LosslessOp.RotateRight); break;
+            case Key.L: if (ctrl) handled = false; else if (_comic != null) ComicReadOnly(); else Rotate(LosslessOp.RotateLeft); break;
             case Key.T: if (ctrl) handled = false; else if (_comic != null) ComicReadOnly(); else EditKeywords(); break;
             default: handled = false; break;
         }

@@ -44,10 +44,10 @@ internal readonly record struct D4(bool T, bool H, bool V)
     };
     public static D4 From(LosslessOp op) => op switch
     {
-        LosslessOp.Rotate90 => new D4(true, true, false),
-        LosslessOp.Rotate270 => new D4(true, false, true),
+        LosslessOp.RotateRight => new D4(true, true, false),
+        LosslessOp.RotateLeft => new D4(true, false, true),
         LosslessOp.Rotate180 => new D4(false, true, true),
-        LosslessOp.FlipH => new D4(false, true, false),
+        LosslessOp.FlipHorizontal => new D4(false, true, false),
         LosslessOp.FlipVertical => new D4(false, false, true),
         _ => Identity
     };

@@ -6,13 +6,13 @@ namespace GalleRex.Core.Imaging;
 public enum LosslessOp
 {
     /// <summary>Rotate 90° clockwise.</summary>
-    Rotate90,
+    RotateRight,
     /// <summary>Rotate 90° counter-clockwise.</summary>
-    Rotate270,
+    RotateLeft,
     /// <summary>Rotate 180°.</summary>
     Rotate180,
     /// <summary>Mirror horizontally (left↔right).</summary>
-    FlipH,
+    FlipHorizontal,
     /// <summary>Mirror vertically (top↔bottom).</summary>
     FlipVertical
 }
