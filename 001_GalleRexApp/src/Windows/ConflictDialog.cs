@@ -20,7 +20,7 @@ public sealed class ConflictDialog : SmallDialog
 
     private ConflictDialog(string source, string target, bool multiple, bool suggestVariant) : base(L.T("Datei existiert bereits"))
     {
-        var panel = new StackPanel { Margin = new Thickness(18), Width = 460 };
+        var panel = new StackPanel { Margin = new Thickness(18), MinWidth = 420 };
         panel.Children.Add(Text(L.F("«{0}» gibt es bereits in «{1}».", Path.GetFileName(target), Path.GetDirectoryName(target) ?? "")));
         panel.Children.Add(Text(L.F("Quelle: {0}", source), small: true, top: 6));
         if (multiple)
