@@ -51,7 +51,7 @@ public partial class App : Application
         MainWindow = main;
         main.Show();
         if (Settings.CaptureWithProgram)
-            CaptureService.Start(showPanel: false);
+            CaptureService.Start(activate: false);
         _ = UpdateService.CheckAutomaticallyAsync(main);
     }
 
