@@ -517,8 +517,8 @@ public partial class EditorWindow
         if (PendingAdjust) ApplyAdjust_Click(sender, e);
         // The export window receives its own copy of Current and the name suffix "bearbeitet" only
         // when the session is modified.
-        var win = new ExportWindow(_session.Current.Copy(), _path, fromEditor: true,
-            nameOverride: _session.IsModified ? "bearbeitet" : null)
+        var win = new ExportWindow(_session.Current.Copy(), _path, ownsSource: true,
+            note: _session.IsModified ? "bearbeitet" : null)
         { Owner = this };
         win.ShowDialog();
     }
