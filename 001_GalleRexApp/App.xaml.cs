@@ -71,21 +71,26 @@ public sealed class PreviewCache
     private readonly ConcurrentDictionary<string, Task<BitmapSource>> _cache = new(StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentQueue<string> _order = new();
 
-    public Task<BitmapSource> GetAsync(string path) => _cache.GetOrAdd(path, p =>
+    public Task<BitmapSource> GetAsync(string path)
     {
-        _order.Enqueue(p);
-        while (_order.Count > Capacity && _order.TryDequeue(out var old)) _cache.TryRemove(old, out _);
-        return Task.Run(() =>
+        // A failed decode is tried again on the next request.
+        if (_cache.TryGetValue(path, out var cached) && cached.IsFaulted) Invalidate(path);
+        return _cache.GetOrAdd(path, p =>
         {
-            using var bmp = ImageLoader.Load(p);
-            return (BitmapSource)bmp.ToBitmapSource();
+            _order.Enqueue(p);
+            while (_order.Count > Capacity && _order.TryDequeue(out var old)) _cache.TryRemove(old, out _);
+            return Task.Run(() =>
+            {
+                using var bmp = ImageLoader.Load(p);
+                return (BitmapSource)bmp.ToBitmapSource();
+            });
         });
-    });
+    }
 
     /// <summary>Starts decoding the given pictures in the background.</summary>
     public void Preload(IEnumerable<string> paths)
     {
-        foreach (var p in paths) _ = GetAsync(p).ContinueWith(t => { if (t.IsFaulted) Invalidate(p); }, TaskScheduler.Default);
+        foreach (var p in paths) _ = GetAsync(p);
     }
 
     public void Invalidate(string path) => _cache.TryRemove(path, out _);
