@@ -442,13 +442,13 @@ public sealed class MainWindow : Window
         menu.IsOpen = true;
     }
 
-    /// <summary>Shortcuts of the table: "Ctrl+Shift+O", "F2", "R"; plain keys not while typing or
+    /// <summary>Shortcuts of the table: "Ctrl+Shift+O", "F2", "R"; none while typing, plain keys not
     /// in the folder tree.</summary>
     private void OnKey(object sender, KeyEventArgs e)
     {
         var key = e.Key == Key.System ? e.SystemKey : e.Key;
         var mods = Keyboard.Modifiers;
-        if (mods == ModifierKeys.None && e.OriginalSource is TextBox or TreeViewItem) return;
+        if (e.OriginalSource is TextBox || mods == ModifierKeys.None && e.OriginalSource is TreeViewItem) return;
         foreach (var c in _cmds)
         {
             if (c?.Gesture is not { } g || c.Run is null) continue;
