@@ -73,6 +73,14 @@ public static unsafe OcrOutcome? Recognize(SKBitmap bitmap)
         Check(((delegate* unmanaged<nint, nint*, int>)V(engines)[10])(engines, &engine));
         if (engine == 0) return null;
 
+        // IOcrEngineStatics::get_MaxImageDimension (slot 6): the engine refuses a larger picture,
+        // so a longer edge beyond it is scaled down to fit.
+        uint max;
+        Check(((delegate* unmanaged<nint, uint*, int>)V(engines)[6])(engines, &max));
+        var longer = Math.Max(bitmap.Width, bitmap.Height);
+        using var fitted = longer > max ? ImageOps.Resize(bitmap, (int)(bitmap.Width * (long)max / longer), (int)(bitmap.Height * (long)max / longer)) : null;
+        bitmap = fitted ?? bitmap;
+
         // The pixels go as tightly packed BGRA8 rows: CryptographicBuffer.CreateFromByteArray
         // (slot 9) wraps them in an IBuffer, SoftwareBitmap.CreateCopyFromBuffer (slot 9) copies
         // that into a bitmap.
