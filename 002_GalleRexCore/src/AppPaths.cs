@@ -13,7 +13,7 @@ public static class AppPaths
 
     public static string DataDirectory { get; } = IsPortable
         ? PortableDirectory
-        : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GalleRex");
+        : Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GalleRex")).FullName;
 
     public static string SettingsFile => Path.Combine(DataDirectory, "settings.json");
     public static string ProfilesFile => Path.Combine(DataDirectory, "profiles.json");
