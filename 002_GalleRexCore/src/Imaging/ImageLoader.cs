@@ -37,7 +37,7 @@ public static class ImageLoader
         {
             if (codec != null)
                 return new ImageHeader(codec.Info.Width, codec.Info.Height, SupportedFormats.FormatName(path), size,
-                    codec.EncodedOrigin, codec.Info.AlphaType != SKAlphaType.Opaque, Math.Max(1, codec.FrameCount));
+                    codec.EncodedOrigin, codec.Info.AlphaType != SKAlphaType.Opaque, AnimationDecoder.FrameCount(path));
         }
         using var bmp = DecodeWithWindows(path, File.ReadAllBytes(path));
         return new ImageHeader(bmp.Width, bmp.Height, SupportedFormats.FormatName(path), size,

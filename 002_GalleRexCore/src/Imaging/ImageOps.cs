@@ -51,7 +51,7 @@ public static class ImageOps
     {
         float b = Math.Clamp(brightness, -100, 100) / 100f * 255f;
         float c = Math.Clamp(contrast, -100, 100) / 100f;
-        // Contrast scales around mid grey: 1 + c for a gain, down to 0 (flat grey) at -100.
+        // Contrast scales around mid grey: up to 4 times at +100, down to 0 (flat grey) at -100.
         float k = c >= 0 ? 1f + c * 3f : 1f + c;
         float off = 128f * (1f - k) + b;
         var matrix = new float[]
