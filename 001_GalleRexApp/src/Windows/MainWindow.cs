@@ -506,7 +506,7 @@ public sealed class MainWindow : Window
 
     private void Up()
     {
-        if (_folder is not null && Directory.GetParent(_folder.TrimEnd('\\')) is { } parent)
+        if (_folder is not null && Directory.GetParent(Path.TrimEndingDirectorySeparator(_folder)) is { } parent)
             _ = OpenFolderAsync(parent.FullName, null, false);
     }
 
