@@ -111,6 +111,7 @@ public sealed class MainWindow : Window
 
         var root = new DockPanel();
         DockPanel.SetDock(_menu, Dock.Top);
+        _menu.SetResourceReference(FontSizeProperty, "MenuFontSize");
         DockPanel.SetDock(_toolbar, Dock.Top);
         DockPanel.SetDock(_status, Dock.Bottom);
         root.Children.Add(_menu);
@@ -401,6 +402,7 @@ public sealed class MainWindow : Window
             _menu.Items.Add(top);
         }
         var cardMenu = new ContextMenu();
+        cardMenu.SetResourceReference(FontSizeProperty, "MenuFontSize");
         foreach (var c in groups[1].Items) cardMenu.Items.Add(c is null ? new Separator() : Item(c));
         _list.ContextMenu = cardMenu;
 
@@ -438,6 +440,7 @@ public sealed class MainWindow : Window
         var host = new MenuItem();
         fill(host);
         var menu = new ContextMenu { PlacementTarget = b, Placement = PlacementMode.Bottom };
+        menu.SetResourceReference(FontSizeProperty, "MenuFontSize");
         foreach (var x in host.Items.Cast<object>().ToList()) { host.Items.Remove(x); menu.Items.Add(x); }
         menu.IsOpen = true;
     }
