@@ -67,7 +67,7 @@ public partial class App : Application
 /// <summary>Decoded previews of the pictures last shown, shared by the windows.</summary>
 public sealed class PreviewCache
 {
-    private const int Capacity = 24;
+    private const int Capacity = 8;
     private readonly ConcurrentDictionary<string, Task<BitmapSource>> _cache = new(StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentQueue<string> _order = new();
 
