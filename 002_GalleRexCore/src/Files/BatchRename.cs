@@ -41,18 +41,26 @@ public static partial class BatchRename
                 result.Add(new RenameItem(file, newName, file, RenameStatus.Invalid, L.T("Ungültiger Dateiname")));
                 continue;
             }
-            var target = Target(file, newName);
-            // Ordinal, so a change only in letter case is a rename.
-            if (string.Equals(Path.GetFileName(file), newName, StringComparison.Ordinal))
-                result.Add(new RenameItem(file, newName, target, RenameStatus.Unchanged, L.T("Unverändert")));
-            else if (shared.Contains(target))
-                result.Add(new RenameItem(file, newName, target, RenameStatus.Conflict, L.T("Name kommt mehrfach vor")));
-            else if (exists(target) && !selfPaths.Contains(target))
-                result.Add(new RenameItem(file, newName, target, RenameStatus.Conflict, L.T("Datei existiert bereits")));
-            else
-                result.Add(new RenameItem(file, newName, target, RenameStatus.Ok, ""));
+            result.Add(Classify(file, newName, Target(file, newName), shared, selfPaths, exists));
         }
         return result;
+    }
+
+    /// <summary>
+    /// The status of one planned rename, shared with DateTools.PlanRename: unchanged (ordinal, so a
+    /// change only in letter case is a rename), a target several files share, a target a foreign
+    /// file holds, or ok.
+    /// </summary>
+    internal static RenameItem Classify(string file, string newName, string target, ISet<string> shared,
+        ISet<string> selfPaths, Func<string, bool> exists)
+    {
+        if (string.Equals(Path.GetFileName(file), newName, StringComparison.Ordinal))
+            return new RenameItem(file, newName, target, RenameStatus.Unchanged, L.T("Unverändert"));
+        if (shared.Contains(target))
+            return new RenameItem(file, newName, target, RenameStatus.Conflict, L.T("Name kommt mehrfach vor"));
+        if (exists(target) && !selfPaths.Contains(target))
+            return new RenameItem(file, newName, target, RenameStatus.Conflict, L.T("Datei existiert bereits"));
+        return new RenameItem(file, newName, target, RenameStatus.Ok, "");
     }
 
     /// <summary>

@@ -92,14 +92,7 @@ public static class DateTools
 
             // This test is ordinal, so a change only in letter case counts as a rename; its target
             // is its own path and is therefore not reported as an existing file.
-            if (string.Equals(Path.GetFileName(file), newName, StringComparison.Ordinal))
-                result.Add(new RenameItem(file, newName, target, RenameStatus.Unchanged, L.T("Unverändert")));
-            else if (taken.Contains(target))
-                result.Add(new RenameItem(file, newName, target, RenameStatus.Conflict, L.T("Name kommt mehrfach vor")));
-            else if (exists(target) && !selfPaths.Contains(target))
-                result.Add(new RenameItem(file, newName, target, RenameStatus.Conflict, L.T("Datei existiert bereits")));
-            else
-                result.Add(new RenameItem(file, newName, target, RenameStatus.Ok, ""));
+            result.Add(BatchRename.Classify(file, newName, target, taken, selfPaths, exists));
         }
         return result;
     }
