@@ -13,6 +13,7 @@ using GalleRex.App.Windows;
 using GalleRex.Core.Export;
 using GalleRex.Core.Files;
 using GalleRex.Core.Imaging;
+using GalleRex.Core.Loading;
 using GalleRex.Core.Localization;
 
 namespace GalleRex.App;
@@ -68,30 +69,64 @@ public partial class App : Application
 public sealed class PreviewCache
 {
     private const int Capacity = 8;
-    private readonly ConcurrentDictionary<string, Task<BitmapSource>> _cache = new(StringComparer.OrdinalIgnoreCase);
-    private readonly ConcurrentQueue<string> _order = new();
+    private readonly ConcurrentDictionary<string, TaskCompletionSource<BitmapSource>> _cache = new(StringComparer.OrdinalIgnoreCase);
+    private readonly List<string> _order = [];
+    // The picture asked for last is decoded first; a request still waiting is lifted, not queued twice.
+    private readonly LoadQueue _queue = new(2, "GalleRex-Preview");
 
     public Task<BitmapSource> GetAsync(string path)
     {
-        // A failed decode is tried again on the next request.
-        if (_cache.TryGetValue(path, out var cached) && cached.IsFaulted) Invalidate(path);
-        return _cache.GetOrAdd(path, p =>
+        lock (_order)
         {
-            _order.Enqueue(p);
-            while (_order.Count > Capacity && _order.TryDequeue(out var old)) _cache.TryRemove(old, out _);
-            return Task.Run(() =>
+            // A failed decode is tried again on the next request.
+            if (_cache.TryGetValue(path, out var cached) && cached.Task.IsFaulted) Invalidate(path);
+            if (_cache.TryGetValue(path, out cached))
             {
-                using var bmp = ImageLoader.Load(p);
-                return (BitmapSource)bmp.ToBitmapSource();
-            });
-        });
+                if (!cached.Task.IsCompleted && _queue.Cancel(path)) Queue(path, cached);
+                return cached.Task;
+            }
+            var entry = new TaskCompletionSource<BitmapSource>(TaskCreationOptions.RunContinuationsAsynchronously);
+            _cache[path] = entry;
+            _order.Add(path);
+            while (_order.Count > Capacity)
+            {
+                // A dropped request that still waits is not decoded at all.
+                if (_cache.TryRemove(_order[0], out var old) && _queue.Cancel(_order[0])) old.TrySetCanceled();
+                _order.RemoveAt(0);
+            }
+            Queue(path, entry);
+            return entry.Task;
+        }
     }
 
-    /// <summary>Starts decoding the given pictures in the background.</summary>
+    private void Queue(string path, TaskCompletionSource<BitmapSource> entry) => _queue.Enqueue(path, _ =>
+    {
+        using var bmp = ImageLoader.Load(path);
+        return (BitmapSource)bmp.ToBitmapSource();
+    }, (BitmapSource? bmp, Exception? error) =>
+    {
+        if (bmp is not null) entry.TrySetResult(bmp);
+        else entry.TrySetException(error!);
+    });
+
+    /// <summary>Starts decoding the given pictures in the background, the first of them first.</summary>
     public void Preload(IEnumerable<string> paths)
     {
-        foreach (var p in paths) _ = GetAsync(p);
+        foreach (var p in paths.Reverse()) _ = GetAsync(p);
     }
 
-    public void Invalidate(string path) => _cache.TryRemove(path, out _);
+    public void Invalidate(string path)
+    {
+        lock (_order)
+        {
+            // A decode still waiting reads the file as it is now, so its entry stays (moved up).
+            if (_cache.TryGetValue(path, out var entry) && !entry.Task.IsCompleted && _queue.Cancel(path))
+            {
+                Queue(path, entry);
+                return;
+            }
+            _cache.TryRemove(path, out _);
+            _order.RemoveAll(p => string.Equals(p, path, StringComparison.OrdinalIgnoreCase));
+        }
+    }
 }

@@ -3,7 +3,8 @@
  * CaptureService.PickArea and starts a Core ScreenRecorder on it with the video settings of
  * CaptureSettings, writing an MP4 named by the name template into the video folder; the next
  * Toggle stops it. Start, the saved file (a click shows it in Explorer) and failures are reported
- * in the tray balloon. StateChanged fires on the UI thread whenever IsRecording changes.
+ * in the tray balloon. While it records, the video control (RecorderControlWindow) is open.
+ * StateChanged fires on the UI thread whenever IsRecording changes.
  */
 using GalleRex.Core.Capture;
 using GalleRex.Core.Localization;
@@ -14,6 +15,8 @@ namespace GalleRex.App.Capture;
 public sealed class RecorderController : IDisposable
 {
     private ScreenRecorder? _recorder;
+    /// <summary>Die Video-Steuerung, solange eine Aufnahme läuft.</summary>
+    private RecorderControlWindow? _control;
     /// <summary>Während der Bereichswahl und des Anhaltens: ein zweites Toggle wird ignoriert.</summary>
     private bool _busy;
 
@@ -59,6 +62,8 @@ public sealed class RecorderController : IDisposable
             return;
         }
         _recorder = recorder;
+        _control = new RecorderControlWindow(this, recorder);
+        _control.Show();
         StateChanged?.Invoke();
         s.Hotkeys.TryGetValue(CaptureSettings.RecorderHotkey, out var hotkey);
         Notify(L.T("Videoaufnahme läuft"), string.IsNullOrEmpty(hotkey)
@@ -71,6 +76,7 @@ public sealed class RecorderController : IDisposable
     {
         if (_recorder is not { } recorder || _busy) return;
         _busy = true;
+        CloseControl();
         try
         {
             string path = await recorder.StopAsync();
@@ -94,8 +100,15 @@ public sealed class RecorderController : IDisposable
     private static void Notify(string title, string text, Action? onClick = null) =>
         CaptureService.Instance?.Notify(title, text, onClick);
 
+    private void CloseControl()
+    {
+        _control?.Close();
+        _control = null;
+    }
+
     public void Dispose()
     {
+        CloseControl();
         _recorder?.Dispose();
         _recorder = null;
     }

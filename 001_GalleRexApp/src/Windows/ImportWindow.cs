@@ -484,12 +484,18 @@ public sealed class ImportWindow : SmallDialog
         _cards.SelectionChanged += Card;
         content.Children.Add(_cardsRow);
 
-        var target = Row(T("Ziel"), Grow(_target, "ImportTarget", T("Zielordner für die importierten Fotos"), b => _target.Text = b),
+        var target = Row(T("Ziel"), Grow(_target, "ImportTarget", T("Zielordner für die importierten Fotos"), b => { _target.Text = b; Replan(); }),
             SmallButton("…", PickTarget, "PickImportTarget", T("Zielordner wählen")), 12);
         content.Children.Add(target);
         // Without a saved target, the export output directory is used.
         _target.Text = !string.IsNullOrWhiteSpace(previous.Target)
             ? previous.Target! : App.Settings.LastExportFolder ?? "";
+        // A typed target is planned when the box is left or on Enter.
+        _target.LostFocus += Option;
+        _target.KeyDown += (s, e) =>
+        {
+            if (e.Key == System.Windows.Input.Key.Enter) { Option(s, e); e.Handled = true; }
+        };
 
         foreach (ImportFolders f in new[] { ImportFolders.Year, ImportFolders.Month,
                                             ImportFolders.Day, ImportFolders.None })

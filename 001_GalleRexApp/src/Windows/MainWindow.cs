@@ -445,13 +445,20 @@ public sealed class MainWindow : Window
         menu.IsOpen = true;
     }
 
-    /// <summary>Shortcuts of the table: "Ctrl+Shift+O", "F2", "R"; none while typing, plain keys not
-    /// in the folder tree.</summary>
+    /// <summary>Shortcuts of the table: "Ctrl+Shift+O", "F2", "R", and the label keys 6–9; none while
+    /// typing, plain keys not in the folder tree.</summary>
     private void OnKey(object sender, KeyEventArgs e)
     {
         var key = e.Key == Key.System ? e.SystemKey : e.Key;
         var mods = Keyboard.Modifiers;
         if (e.OriginalSource is TextBox || mods == ModifierKeys.None && e.OriginalSource is TreeViewItem) return;
+        // The label keys that the label menu shows: 6–9 for Rot, Gelb, Grün, Blau.
+        if (mods == ModifierKeys.None && key is >= Key.D6 and <= Key.D9)
+        {
+            e.Handled = true;
+            Status(LibraryActions.LabelName(LibraryActions.ApplyLabel(Selected(), LibraryActions.Labels[key - Key.D6])));
+            return;
+        }
         foreach (var c in _cmds)
         {
             if (c?.Gesture is not { } g || c.Run is null) continue;
@@ -697,7 +704,7 @@ public sealed class MainWindow : Window
         var dlg = new DateToolsDialog(files.Count, DateTools.Taken(files[0])) { Owner = this };
         if (dlg.ShowDialog() != true) return;
         var results = await Busy(() => dlg.Mode == DateToolMode.RenameByDate
-            ? BatchRename.Execute(DateTools.PlanRename(files, dlg.NameStyle, dlg.KeepName), false, App.Metadata)
+            ? BatchRename.Execute(DateTools.PlanRename(files, dlg.NameStyle, dlg.KeepName), true, App.Metadata)
             : files.Select(f => Try(f, () => (dlg.Mode == DateToolMode.SetFileDate
                 ? DateTools.SetFileDateToTaken(f, dlg.AlsoCreated)
                 : DateTools.ShiftFile(f, dlg.Delta, dlg.ShiftFileDate)) ? f : null)).ToList());
