@@ -32,6 +32,18 @@ public class EpsTests
     }
 
     [Fact]
+    public void IllustratorFileWithAnEmptyPdfPageDrawsItsPrivateEps()
+    {
+        // The stream's /Length is an indirect object (12 0 R), so the stream runs up to endstream.
+        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "a.ai");
+        File.WriteAllText(path, "%PDF-1.5\n1 0 obj\n<< /AIPrivateData1 5 0 R >>\nendobj\n5 0 obj\n<< /Length 12 0 R >>stream\n" +
+            "%!PS-Adobe-3.0 EPSF-3.0\n%%BoundingBox: 0 0 100 50\n1 0 0 setrgbcolor 0 0 moveto 100 0 lineto 100 50 lineto fill\n%%EOF\n" +
+            "endstream\nendobj\n%%EOF\n");
+        using var bmp = ImageLoader.Load(path);
+        Assert.Equal(SKColors.Red, At(bmp, 90, 10));
+    }
+
+    [Fact]
     public void UnsupportedOperatorWithoutPreviewFails() =>
         Assert.Throws<ImageLoadException>(() => Load("/Helvetica findfont 12 scalefont setfont 10 10 moveto (Hi) show"));
 

@@ -68,13 +68,16 @@ public class FileToolsTests
         var t = new DateTime(2024, 5, 1, 10, 0, 0);
         var target = Path.Combine(TestFiles.Dir(), "lib");
         string At(string n) => Path.Combine(target, "2024", "2024-05", n);
-        var existing = new Dictionary<string, ExistingFile> { [At("same.jpg")] = new(10, t), [At("other.jpg")] = new(99, t) };
+        var existing = new Dictionary<string, ExistingFile> { [At("same.jpg")] = new(10, t), [At("other.jpg")] = new(99, t),
+            [At("y.jpg")] = new(99, t), [At("y (2).jpg")] = new(10, t) };
         var plan = PhotoImporter.Plan(
             [("/card/1/x.jpg", t, true, 10L, t), ("/card/2/x.jpg", t, true, 10L, t),
-             ("/card/same.jpg", t, true, 10L, t.AddSeconds(1)), ("/card/other.jpg", t, true, 10L, t)],
+             ("/card/same.jpg", t, true, 10L, t.AddSeconds(1)), ("/card/other.jpg", t, true, 10L, t), ("/card/y.jpg", t, true, 10L, t)],
             new ImportOptions(target, ImportFolders.Month), p => existing.TryGetValue(p, out var e) ? e : null);
-        Assert.Equal([At("x.jpg"), At("x (2).jpg"), At("same.jpg"), At("other (2).jpg")], plan.Select(i => i.Destination));
-        Assert.Equal([ImportStatus.Planned, ImportStatus.Planned, ImportStatus.AlreadyThere, ImportStatus.Planned], plan.Select(i => i.Status));
+        // y.jpg was stored as «y (2).jpg» by an earlier import, next to another y.jpg.
+        Assert.Equal([At("x.jpg"), At("x (2).jpg"), At("same.jpg"), At("other (2).jpg"), At("y (2).jpg")], plan.Select(i => i.Destination));
+        Assert.Equal([ImportStatus.Planned, ImportStatus.Planned, ImportStatus.AlreadyThere, ImportStatus.Planned, ImportStatus.AlreadyThere],
+            plan.Select(i => i.Status));
     }
 
     [Fact]
@@ -102,5 +105,15 @@ public class FileToolsTests
 
         File.WriteAllText(file, "{ kaputt");
         Assert.True(new MetadataStore(file).Get(b).IsEmpty);
+
+        // A save that fails keeps the changes for the next one.
+        var blocked = Path.Combine(dir, "blocked");
+        File.WriteAllText(blocked, "");                         // a file where the folder belongs
+        var t = new MetadataStore(Path.Combine(blocked, "metadata.json"));
+        t.SetRating(a, 2);
+        Assert.ThrowsAny<IOException>(t.Save);
+        File.Delete(blocked);
+        t.Save();
+        Assert.Equal(2, new MetadataStore(Path.Combine(blocked, "metadata.json")).Get(a).Rating);
     }
 }

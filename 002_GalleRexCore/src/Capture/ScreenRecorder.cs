@@ -303,7 +303,7 @@ public sealed partial class ScreenRecorder : IDisposable
                 biBitCount = 32,
             };
             _dib = Native.CreateDIBSection(_screenDc, ref info, 0, out var bits, IntPtr.Zero, 0);
-            if (_dib == IntPtr.Zero) throw new InvalidOperationException(Localization.L.T("Bildpuffer konnte nicht angelegt werden."));
+            if (_dib == IntPtr.Zero) { Dispose(); throw new InvalidOperationException(Localization.L.T("Bildpuffer konnte nicht angelegt werden.")); }
             Bits = (byte*)bits;
             // The previous object is kept so Dispose can select it back before deleting the DIB.
             _old = Native.SelectObject(_memDc, _dib);

@@ -64,13 +64,14 @@ public sealed class ScrollStitcher : IDisposable
         _footer = footer;
 
         var overlapEnd = _height - footer;
-        // Strips are clipped to the MaxHeight budget, but the full shift is still returned.
+        // Strips are clipped to the MaxHeight budget, but the full shift is still returned. A
+        // clipped strip keeps the top rows of the new band, which join the previous content.
         var strip = Math.Min(shift, MaxHeight - TotalHeight);
         if (strip <= 0) return 0;
         var bmp = new SKBitmap(new SKImageInfo(_width, strip, SKColorType.Bgra8888, frame.AlphaType));
         using (var canvas = new SKCanvas(bmp))
         using (var img = SKImage.FromBitmap(frame))
-            canvas.DrawImage(img, new SKRect(0, overlapEnd - strip, _width, overlapEnd), new SKRect(0, 0, _width, strip), new SKSamplingOptions(SKFilterMode.Nearest), null);
+            canvas.DrawImage(img, new SKRect(0, overlapEnd - shift, _width, overlapEnd - shift + strip), new SKRect(0, 0, _width, strip), new SKSamplingOptions(SKFilterMode.Nearest), null);
         _strips.Add(bmp);
         _last?.Dispose();
         _last = frame.Copy();

@@ -30,9 +30,17 @@ public static class ExportNaming
             throw new IOException(Localization.L.F("Datei existiert bereits: {0}", path));
 
         // Bytes go to a sibling temporary file first and are then moved into place, so path only
-        // receives data after a complete write.
+        // receives data after a complete write; a failed write or move deletes the temporary file.
         string tmp = path + ".sollavo-tmp";
-        File.WriteAllBytes(tmp, data);
-        File.Move(tmp, path, overwrite);
+        try
+        {
+            File.WriteAllBytes(tmp, data);
+            File.Move(tmp, path, overwrite);
+        }
+        catch
+        {
+            try { File.Delete(tmp); } catch { }
+            throw;
+        }
     }
 }

@@ -32,6 +32,8 @@ public sealed class MetadataStore
     /// </summary>
     private bool _dirty;
     private readonly Lock _lock = new();
+    /// <summary>Held for a whole Save, so two saves never write the temp file at once.</summary>
+    private readonly Lock _saveLock = new();
 
     public MetadataStore(string? file = null)
     {
@@ -164,6 +166,7 @@ public sealed class MetadataStore
     /// </summary>
     public void Save()
     {
+        using var saving = _saveLock.EnterScope();
         string json;
         lock (_lock)
         {
@@ -178,15 +181,23 @@ public sealed class MetadataStore
                 DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingDefault
             });
             // Cleared together with the snapshot, so changes made while the file is being written
-            // mark the store dirty again for the next Save.
+            // mark the store dirty again for the next Save; a failed write sets it again below.
             _dirty = false;
         }
 
-        Directory.CreateDirectory(Path.GetDirectoryName(_file)!);
-        var tmp = _file + ".tmp";
-        File.WriteAllText(tmp, json);
-        // The JSON is written to .tmp first and then moved over the target. The real file
-        // therefore holds either the old or the complete new content, never a half-written one.
-        File.Move(tmp, _file, overwrite: true);
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(_file)!);
+            var tmp = _file + ".tmp";
+            File.WriteAllText(tmp, json);
+            // The JSON is written to .tmp first and then moved over the target. The real file
+            // therefore holds either the old or the complete new content, never a half-written one.
+            File.Move(tmp, _file, overwrite: true);
+        }
+        catch
+        {
+            lock (_lock) _dirty = true;
+            throw;
+        }
     }
 }

@@ -179,10 +179,17 @@ public static class PhotoImporter
             // path. The tolerance absorbs timestamps rounded by the file system.
             var item = new ImportItem { Source = source, Destination = destination, Date = date, DateFromExif = fromExif, Size = size };
 
-            // Schon da, und zwar dieselbe Datei: erneutes Importieren überschreibt nicht.
-            if (existing(destination) is { } e && e.Size == size && Math.Abs((e.Modified - modified).TotalSeconds) <= 2 && !planned.Contains(destination))
+            // Schon da, und zwar dieselbe Datei: erneutes Importieren überschreibt nicht. The file
+            // may also stand under a number that an earlier import gave it, so the numbered names
+            // are checked until one is free.
+            string? same = null;
+            string stem = Path.GetFileNameWithoutExtension(destination), ext = Path.GetExtension(destination);
+            for (var (p, n) = (destination, 2); same == null && existing(p) is { } e; p = Path.Combine(folder, $"{stem} ({n++}){ext}"))
+                if (e.Size == size && Math.Abs((e.Modified - modified).TotalSeconds) <= 2 && !planned.Contains(p)) same = p;
+            if (same != null)
             {
-                // Skipped items keep the plain destination and are not added to planned.
+                // Skipped items keep the name they were found under and are not added to planned.
+                item.Destination = same;
                 item.Status = ImportStatus.AlreadyThere;
                 items.Add(item);
                 continue;

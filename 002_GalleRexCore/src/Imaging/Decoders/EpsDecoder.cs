@@ -166,10 +166,14 @@ internal static class EpsDecoder
     static SKBitmap? Preview(Parts p, int maxEdge)
     {
         // Any failure while decoding a preview, other than out-of-memory, is swallowed so that
-        // Decode can report the renderer's error instead.
+        // a broken TIFF still leaves the metafile, and Decode can report the renderer's error.
         try
         {
             if (p.Tiff != null) return Tiff(p.Tiff);
+        }
+        catch (Exception e) when (e is not OutOfMemoryException) { }
+        try
+        {
             if (p.Wmf != null) return MetafileDecoder.Decode(p.Wmf, maxEdge);
         }
         catch (Exception e) when (e is not OutOfMemoryException) { }

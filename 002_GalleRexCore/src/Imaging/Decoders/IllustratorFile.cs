@@ -224,7 +224,7 @@ internal static partial class IllustratorFile
         }
 
         string dict = m.Groups[1].Value;
-        var lm = Regex.Match(dict, @"/Length\s+(\d+)(?!\s+\d+\s+R)");
+        var lm = Regex.Match(dict, @"/Length\s+(\d+)\b(?!\s+\d+\s+R)");
         // A /Length value is clamped to the bytes left after start; without one, the stream runs
         // up to the endstream keyword, including any line break before it.
         int len = lm.Success ? Math.Min(int.Parse(lm.Groups[1].Value), file.Length - start) : end - start;

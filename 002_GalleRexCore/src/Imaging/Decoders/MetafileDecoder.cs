@@ -222,7 +222,7 @@ internal static class MetafileDecoder
         // records start at byte 18. Each record stores its size in words at pos and its function
         // at pos+4; the scan stops at a record shorter than 6 bytes or at function 0.
         int pos = BitConverter.ToUInt16(d, 2) * 2;
-        while (pos + 6 <= d.Length)
+        while (pos <= d.Length - 6)
         {
             long len = BitConverter.ToUInt32(d, pos) * 2L;
             int fn = BitConverter.ToUInt16(d, pos + 4);

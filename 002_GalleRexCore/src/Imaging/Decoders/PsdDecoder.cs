@@ -152,7 +152,8 @@ internal static class PsdDecoder
             byte Sample(int ch, int x) => Sample8(planeBuf[ch], row, x, hd.Depth);
             for (int x = 0; x < w; x++)
             {
-                byte A = hasAlpha ? Sample(colorCh, x) : (byte)255;
+                // Alpha is coverage, not brightness, so a 32-bit alpha skips the display curve.
+                byte A = !hasAlpha ? (byte)255 : hd.Depth == 32 ? Float32ToDisplayByte(planeBuf[colorCh], row + x * 4, gamma: false) : Sample(colorCh, x);
                 switch (hd.Mode)
                 {
                     case ModeBitmap:
@@ -191,15 +192,15 @@ internal static class PsdDecoder
     };
 
     /// <summary>
-    /// Reads a big-endian 32-bit float, maps NaN to 0, clamps it to 0..1 and applies a 1/2.2 power
-    /// curve, so 0.5 becomes round(0.7297 * 255) = 186.
+    /// Reads a big-endian 32-bit float, maps NaN to 0, clamps it to 0..1 and, with gamma, applies a
+    /// 1/2.2 power curve, so 0.5 becomes round(0.7297 * 255) = 186 (128 without gamma).
     /// </summary>
-    private static byte Float32ToDisplayByte(byte[] plane, long at)
+    private static byte Float32ToDisplayByte(byte[] plane, long at, bool gamma = true)
     {
         uint value = (uint)(plane[at] << 24 | plane[at + 1] << 16 | plane[at + 2] << 8 | plane[at + 3]);
         float v = BitConverter.Int32BitsToSingle((int)value);
         v = float.IsNaN(v) ? 0 : Math.Clamp(v, 0f, 1f);
-        return (byte)Math.Round(Math.Pow(v, 1 / 2.2) * 255);
+        return (byte)Math.Round((gamma ? Math.Pow(v, 1 / 2.2) : v) * 255);
     }
 
     /// <summary>

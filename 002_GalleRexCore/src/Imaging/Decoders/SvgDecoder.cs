@@ -69,11 +69,12 @@ internal static class SvgDecoder
     private static SKSvg Open(byte[] data, out SKRect rect)
     {
         bool gz = IsGzip(data);
-        // Gzip input is recognised by its two leading magic bytes, not by file extension.
-        if (gz && Gunzip(data) is { } inflated) data = inflated;
         var svg = new SKSvg();
         try
         {
+            // Gzip input is recognised by its two leading magic bytes, not by file extension. A
+            // damaged stream is reported like any other broken SVG.
+            if (gz && Gunzip(data) is { } inflated) data = inflated;
             using var ms = new MemoryStream(data, false);
             SKPicture picture = svg.Load(ms)
                 ?? throw new ImageLoadException(L.T("SVG-Datei beschädigt oder leer."));

@@ -40,7 +40,7 @@ public sealed class ExifInfo
     public string? Copyright { get; init; }
     public string? Description { get; init; }
     /// <summary>True when the file reports none of the photograph fields that can be shown.</summary>
-    public bool IsEmpty { get => Camera == null && Lens == null && Taken == null && ExposureTime == null && FNumber == null && Iso == null && FocalLength == null && Latitude == null && Software == null && Artist == null && Copyright == null && Description == null; }
+    public bool IsEmpty { get => Camera == null && Lens == null && Taken == null && ExposureTime == null && FNumber == null && Iso == null && FocalLength == null && !(ExposureBias is { } ev && Math.Abs(ev) > 0.01) && FlashFired == null && (Latitude == null || Longitude == null) && Software == null && Artist == null && Copyright == null && Description == null; }
     /// <summary>
     /// Drops the make when the model already starts with its first word. For example, "NIKON
     /// CORPORATION" with "NIKON D850" gives "NIKON D850", while "Sony" with "ILCE-7M3" gives "Sony

@@ -173,13 +173,14 @@ internal sealed class TiffView
         // index is checked against Count, so arrays are read element by element. Types not listed,
         // such as rationals or floats, give null.
         if (index >= e.Count) return null;
-        // SSHORT is sign-extended before the cast, so 0xFFFF comes back as 0xFFFFFFFF; SLONG is
-        // returned as its raw bits.
+        // SBYTE and SSHORT are sign-extended before the cast, so 0xFFFF comes back as 0xFFFFFFFF;
+        // SLONG is returned as its raw bits.
         return e.Type switch
         {
             1 or 7 => Data[e.ValueOffset + index],
             3 => U16(e.ValueOffset + index * 2),
             4 => U32(e.ValueOffset + index * 4),
+            6 => (uint)(sbyte)Data[e.ValueOffset + index],
             8 => (uint)((short)U16(e.ValueOffset + index * 2)),
             9 => U32(e.ValueOffset + index * 4),
             _ => null,
