@@ -154,9 +154,11 @@ public sealed class CaptureEditorWindow : Window
         _props.Children.Add(_fill);
         _props.Children.Add(_bold);
         _props.Children.Add(_textBg);
-        _width.SelectionChanged += (_, _) => Dispatcher.BeginInvoke(PropsChanged);
+        // A change made while a selected annotation's values are loaded is not deferred, since the
+        // loading flag is cleared before the deferred call would run.
+        _width.SelectionChanged += (_, _) => { if (!_loadingProps) Dispatcher.BeginInvoke(PropsChanged); };
         _width.LostFocus += (_, _) => PropsChanged();
-        _fontSize.SelectionChanged += (_, _) => Dispatcher.BeginInvoke(PropsChanged);
+        _fontSize.SelectionChanged += (_, _) => { if (!_loadingProps) Dispatcher.BeginInvoke(PropsChanged); };
         _fontSize.LostFocus += (_, _) => PropsChanged();
         _arrow.SelectionChanged += (_, _) => PropsChanged();
         _strength.SelectionChanged += (_, _) => PropsChanged();
@@ -460,7 +462,8 @@ public sealed class CaptureEditorWindow : Window
         {
             _loadingProps = true;
             if (Selected is not (SpotlightAnnotation or ObscureAnnotation or HighlightAnnotation)) SetColorSwatch(Selected.Color);
-            _width.Text = Selected.StrokeWidth.ToString("0");
+            // A marker stores four times the chosen width (see ApplyProps), so the box shows the chosen one.
+            _width.Text = (Selected is PenAnnotation { Highlighter: true } ? Selected.StrokeWidth / 4 : Selected.StrokeWidth).ToString("0");
             if (Selected is TextAnnotation t) { _fontSize.Text = t.FontSize.ToString("0"); _bold.IsChecked = t.Bold; _textBg.IsChecked = t.Background.HasValue; }
             if (Selected is LineAnnotation l) _arrow.SelectedIndex = (int)l.Arrow;
             if (Selected is ShapeAnnotation sh) _fill.IsChecked = sh.FillColor.HasValue;

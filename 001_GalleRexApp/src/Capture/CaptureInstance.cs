@@ -1,5 +1,5 @@
 /*
- * Keeps one capture instance per Windows account and data folder. A named mutex marks the owner,
+ * Keeps one capture instance per Windows account, logon session and data folder. A named mutex marks the owner,
  * and a pipe of the same name carries text commands to it. TryOwn takes the mutex and starts the
  * listener thread, other processes use OwnedElsewhere or Send, and Release ends ownership.
  */
@@ -27,7 +27,8 @@ internal static class CaptureInstance
     private static System.Threading.Mutex? _mutex;
     /// <summary>
     /// Lowercasing the folder before hashing maps paths that differ only in case to the same name.
-    /// The first 8 hash bytes give 16 hex characters after the user name.
+    /// The first 8 hash bytes give 16 hex characters after the user name and the session, so the
+    /// machine-wide pipe of one logon session is not reached from another.
     /// </summary>
     private static string Id // jeder Windows-Account und Datenordner hat eigene Instanz/Pipe
     {
@@ -35,7 +36,7 @@ internal static class CaptureInstance
         {
             var h = SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(
                            AppPaths.DataDirectory.ToLowerInvariant()));
-            return "GalleRex.Capture." + Environment.UserName + "." + Convert.ToHexString(h, 0, 8);
+            return "GalleRex.Capture." + Environment.UserName + "." + System.Diagnostics.Process.GetCurrentProcess().SessionId + "." + Convert.ToHexString(h, 0, 8);
         }
     }
 

@@ -116,11 +116,11 @@ public sealed class CaptureSettings
         CaptureMode.ActiveWindow => L.T("Aktives Fenster"),
         CaptureMode.WindowObject => L.T("Fenster / Objekt"),
         CaptureMode.Region => L.T("Rechteckiger Bereich"),
-        CaptureMode.Freehand => "Freihand-Bereich",
+        CaptureMode.Freehand => L.T("Freihand-Bereich"),
         CaptureMode.FullScreen => L.T("Ganzer Bildschirm"),
         CaptureMode.CurrentMonitor => L.T("Aktueller Monitor"),
         CaptureMode.FixedRegion => L.T("Bereich fester Grösse"),
-        CaptureMode.Scrolling => "Bildlauf-Fenster",
+        CaptureMode.Scrolling => L.T("Bildlauf-Fenster"),
         CaptureMode.RepeatLast => L.T("Letzte Aufnahme wiederholen"),
         _ => m.ToString()
     };

@@ -106,15 +106,16 @@ public abstract class MultiImageDialog : SmallDialog
     private void MoveSel(int dir)
     {
         // Only the primary selected item moves, even when several are selected.
-        if (List.SelectedItem is not string f) return;
-        int i = Files.IndexOf(f), j = i + dir;
-        // Moving past either end does nothing: with f at index 0, a move by -1 gives j = -1 and
+        // The index, not the name, finds it, since the same file may be listed twice.
+        if (List.SelectedItem is not string) return;
+        int i = List.SelectedIndex, j = i + dir;
+        // Moving past either end does nothing: with the item at index 0, a move by -1 gives j = -1 and
         // returns.
         if (j < 0 || j >= Files.Count) return;
         Files.Move(i, j);
         // Selecting the moved item again keeps it highlighted, so repeated clicks keep moving the
         // same file.
-        List.SelectedItem = f;
+        List.SelectedIndex = j;
     }
 
     /// <summary>Asks for the target file (varies per dialog).</summary>

@@ -261,6 +261,7 @@ public class CropOverlay : FrameworkElement
         {
             // discard a degenerate (empty) box from a stray click
             if (_rect.Width < 4 || _rect.Height < 4) _rect = _dragStartRect.Width >= 4 ? _dragStartRect : _rect;
+            InvalidateVisual();
             RectCommitted?.Invoke(this, EventArgs.Empty);
         }
     }

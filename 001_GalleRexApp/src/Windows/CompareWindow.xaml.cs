@@ -23,6 +23,8 @@ public partial class CompareWindow : Window
     /// not sync back.
     /// </summary>
     private bool _syncing;
+    /// <summary>Raised by each LoadBoth, so a load that a newer one (a swap) replaced shows nothing.</summary>
+    private int _load;
 
     public CompareWindow(string a, string b)
     {
@@ -36,29 +38,36 @@ public partial class CompareWindow : Window
 
     private async void LoadBoth()
     {
-        Title = L.F("Vergleichen – {0}  ↔  {1}", Path.GetFileName(_a), Path.GetFileName(_b));
-        await LoadOne(_a, ViewA, InfoA, MsgA);
-        await LoadOne(_b, ViewB, InfoB, MsgB);
+        // The paths are read once, so a swap during the first load does not change the second.
+        var (a, b) = (_a, _b);
+        int req = ++_load;
+        Func<bool> current = () => req == _load;
+        Title = L.F("Vergleichen – {0}  ↔  {1}", Path.GetFileName(a), Path.GetFileName(b));
+        await LoadOne(a, ViewA, InfoA, MsgA, current);
+        await LoadOne(b, ViewB, InfoB, MsgB, current);
         // Both views are fitted only after both loads, including a failed one.
-        ViewA.Fit(); ViewB.Fit();
+        if (current()) { ViewA.Fit(); ViewB.Fit(); }
     }
 
     /// <summary>
     /// Errors never leave this method. On failure the view is cleared, the info line shows only the
-    /// file name and the message overlay shows the error, so the second file still loads.
+    /// file name and the message overlay shows the error, so the second file still loads. A load
+    /// that is no longer current leaves the view alone.
     /// </summary>
-    private static async Task LoadOne(string path, Controls.ZoomImage view, TextBlock info, TextBlock msg)
+    private static async Task LoadOne(string path, Controls.ZoomImage view, TextBlock info, TextBlock msg, Func<bool> current)
     {
         msg.Text = "";
         try
         {
             var src = await App.Previews.GetAsync(path);
+            if (!current()) return;
             view.Source = src;
             var fi = new FileInfo(path);
             info.Text = $"{Path.GetFileName(path)}   ·   {src.PixelWidth} × {src.PixelHeight} px   ·   {ExportResult.FormatBytes(fi.Length)}   ·   {fi.LastWriteTime:dd.MM.yyyy HH:mm}";
         }
         catch (Exception ex)
         {
+            if (!current()) return;
             view.Source = null;
             info.Text = Path.GetFileName(path);
             msg.Text = L.T("Bild kann nicht angezeigt werden:\n") + ex.Message;

@@ -148,7 +148,8 @@ public partial class EditorWindow
     {
         if (_session is null) return;
         // Replacing Source also drops any brightness/contrast preview, since the unadjusted
-        // Current is shown again.
+        // Current is shown again at its own pixel size.
+        Canvas.LogicalPixelSize = null;
         Canvas.Source = BitmapConvert.ToBitmapSource(_session.Current);
         UndoButton.IsEnabled = _session.CanUndo;
         RedoButton.IsEnabled = _session.CanRedo;

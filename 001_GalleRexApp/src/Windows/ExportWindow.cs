@@ -114,11 +114,12 @@ public sealed partial class ExportWindow : Window
         FillProfiles();
 
         PreviewKeyDown += OnKey;
-        // Cancels pending rendering and awaits the last background task so the bitmap isn't
-        // disposed while a render still reads it; that task's exceptions are ignored because the
-        // window is already closed.
+        // Stops a waiting render, cancels pending rendering and awaits the last background task so
+        // the bitmap isn't disposed while a render still reads it; that task's exceptions are
+        // ignored because the window is already closed.
         Closed += async (_, _) =>
         {
+            _renderTimer.Stop();
             _cts?.Cancel();
             try { await _lastTask; } catch { }
             if (_ownsSource) _source.Dispose();
@@ -391,6 +392,7 @@ public sealed partial class ExportWindow : Window
             SizeText.Foreground = (Brush)FindResource("SubText");
             QualityText.Text = "";
             StatusText.Text = "";
+            OutputPreview.Source = null;
             return;
         }
         OutputText.Text = $"{r.Width} × {r.Height} px  ·  {OutputFormatInfo.DisplayName(r.Format)}";
@@ -398,7 +400,7 @@ public sealed partial class ExportWindow : Window
                         (r.MaxBytes is { } mb ? L.F("   (Grenze {0})", ExportResult.FormatBytes(mb)) : "");
         SizeText.Foreground = r.SizeTargetMet ? ok : warn;
         // A null QualityUsed is shown with the lossless label.
-        QualityText.Text = r.QualityUsed is { } q ? q.ToString() : "verlustfrei";
+        QualityText.Text = r.QualityUsed is { } q ? q.ToString() : L.T("verlustfrei");
         StatusText.Foreground = r.SizeTargetMet ? ok : warn;
         StatusText.Text = r.SizeTargetMet ? L.T("✓ Ziel erreicht") + (r.Notes.Count > 0 ? " · " + string.Join(" · ", r.Notes) : "")
                                              : "✗ " + r.StatusText;

@@ -44,6 +44,8 @@ public sealed class ImportWindow : SmallDialog
     /// </summary>
     private string? _describedKey;
     private List<ImportItem>? _plan;
+    /// <summary>The choices _plan was made with, so Run can tell when they were changed since.</summary>
+    private ImportOptions? _planOptions;
     /// <summary>
     /// The token of the active scan; a new scan or closing the window cancels it.
     /// </summary>
@@ -212,6 +214,10 @@ public sealed class ImportWindow : SmallDialog
 
         if (source == null)
         {
+            // A new request number makes a scan of the old source ignore itself, so its bar is
+            // hidden here.
+            _scanRequest++;
+            _progress.Visibility = Visibility.Hidden;
             _summary.Text = T("Bitte eine Quelle wählen.");
             return;
         }
@@ -291,9 +297,12 @@ public sealed class ImportWindow : SmallDialog
         _import.IsEnabled = false;
         _progress.Visibility = Visibility.Hidden;
 
-        // A relative target such as "Fotos" is rejected, as is an empty one.
+        // A relative target such as "Fotos" is rejected, as is an empty one; the plan for the old
+        // target is dropped with it.
         if (options.Target.Length == 0 || !Path.IsPathRooted(options.Target))
         {
+            _plan = null;
+            _example.Text = "";
             _summary.Text = T("Bitte einen Zielordner wählen.");
             return;
         }
@@ -304,9 +313,10 @@ public sealed class ImportWindow : SmallDialog
             plan = await Task.Run(() => PhotoImporter.Plan(
                 described, options, PhotoImporter.ExistingOnDisk));
         }
-        catch (Exception ex) { _summary.Text = ex.Message; return; }
+        catch (Exception ex) { if (req == _scanRequest) _summary.Text = ex.Message; return; }
         if (req != _scanRequest) return;        // inzwischen wurde erneut geplant
         _plan = plan;
+        _planOptions = options;
         // Only New items are counted, sized and copied; Duplicate items are reported as already
         // imported.
         var fresh = plan.Where(i => i.Status == ImportStatus.Planned).ToList();
@@ -329,6 +339,9 @@ public sealed class ImportWindow : SmallDialog
         List<ImportItem> todo = _plan.Where(i => i.Status == ImportStatus.Planned).ToList();
         if (todo.Count == 0) return;
         var options = Options();
+        // A source or target typed since the plan is read and planned first; the import then
+        // waits for the next press.
+        if (SourcePath + "|" + (_videos.IsChecked == true) != _describedKey || options != _planOptions) { Rescan(); return; }
 
         // The choices are saved before copying starts, so they are kept even if the import is
         // cancelled or fails.
@@ -353,11 +366,12 @@ public sealed class ImportWindow : SmallDialog
             _summary.Text = F("Kopiere … {0}/{1}", p.Done, p.Total);
         });
         bool canceled = false;
-        // Cancellation is recorded for the summary; other errors show their message, and both fall
-        // through to the cleanup below.
+        string? error = null;
+        // Cancellation is recorded for the summary; other errors add their message to it, and both
+        // fall through to the cleanup below.
         try { await Task.Run(() => PhotoImporter.Run(todo, prog, cts.Token)); }
         catch (OperationCanceledException) { canceled = true; }
-        catch (Exception ex) { _summary.Text = ex.Message; }
+        catch (Exception ex) { error = ex.Message; }
         // Cleared only after the await, so the window stays in the importing state until copying
         // has stopped.
         _runCts = null;
@@ -371,7 +385,8 @@ public sealed class ImportWindow : SmallDialog
         var failed = todo.Where(i => i.Status == ImportStatus.Failed).ToList();
         int dup = _plan.Count(i => i.Status == ImportStatus.AlreadyThere);
         _summary.Text = (canceled ? T("Abgebrochen. ") : "")
-            + F("{0} Dateien importiert, {1} bereits vorhanden, {2} Fehler.", done, dup, failed.Count);
+            + F("{0} Dateien importiert, {1} bereits vorhanden, {2} Fehler.", done, dup, failed.Count)
+            + (error is null ? "" : "\n" + error);
         // Lists at most eight failed files with their messages.
         _example.Text = string.Join("\n", failed.Take(8).Select(f => Path.GetFileName(f.Source) + ": " + f.Message));
 

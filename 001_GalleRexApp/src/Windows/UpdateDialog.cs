@@ -122,7 +122,8 @@ public sealed class UpdateDialog : SmallDialog {
             // Ten minutes leaves room for a large file on a slow link.
             http.Timeout = TimeSpan.FromMinutes(10);
             file = await UpdateCheck.DownloadAsync(http, _release, _asset, directory, progress, _cts.Token);
-        } catch (OperationCanceledException) {
+        } catch (OperationCanceledException) when (_cts.IsCancellationRequested) {
+            // Only closing the dialog ends quietly; the client's timeout is shown as a failure.
             return;
         } catch (Exception e) {
             _status.Text = L.F("Herunterladen fehlgeschlagen: {0}", e.Message);

@@ -231,13 +231,13 @@ public partial class ViewerWindow : Window
         _anim.Stop();
         _slideTimer.Stop();
         Message.Text = "";
-        UpdateInfo();
-        UpdateCaption();
-        // Page and spread state start over; page detection or the spread branch may raise them
-        // later.
+        // Page and spread state start over before the info line reads them; page detection or the
+        // spread branch may raise them later.
         _page = 0;
         _pageCount = 1;
         _shown = 1;
+        UpdateInfo();
+        UpdateCaption();
 
         // Erst die vorhandene Miniatur skaliert zeigen, dann das Bild in voller Auflösung nachladen.
         // In der Diashow und bei Doppelseiten direkt voll laden.
