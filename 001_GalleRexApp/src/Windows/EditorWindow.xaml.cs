@@ -743,6 +743,8 @@ public partial class EditorWindow
             // closing goes ahead.
             if (r != System.Windows.MessageBoxResult.Yes) { e.Cancel = true; return; }
         }
+        // A waiting preview would read the disposed session, so the timer is stopped first.
+        _adjustTimer.Stop();
         _adjustBase?.Dispose();
         _session?.Dispose();
     }
