@@ -11,13 +11,16 @@ public static class FileNaming
     public static string UniquePath(string path, Func<string, bool> taken)
     {
         if (!File.Exists(path) && !Directory.Exists(path) && !taken(path)) return path;
-        string dir = Path.GetDirectoryName(path) ?? "", name = Path.GetFileNameWithoutExtension(path), ext = Path.GetExtension(path);
         for (int i = 2; ; i++)
         {
-            var candidate = Path.Combine(dir, $"{name} ({i}){ext}");
+            var candidate = Numbered(path, i);
             if (!File.Exists(candidate) && !Directory.Exists(candidate) && !taken(candidate)) return candidate;
         }
     }
+
+    /// <summary>The i-th name UniquePath tries: "a.jpg" with 2 gives "a (2).jpg".</summary>
+    public static string Numbered(string path, int i) =>
+        Path.Combine(Path.GetDirectoryName(path) ?? "", $"{Path.GetFileNameWithoutExtension(path)} ({i}){Path.GetExtension(path)}");
 
     /// <summary>Same file on Windows: full paths compared ignoring case.</summary>
     public static bool SamePath(string a, string b) =>

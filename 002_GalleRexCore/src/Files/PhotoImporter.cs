@@ -183,8 +183,7 @@ public static class PhotoImporter
             // may also stand under a number that an earlier import gave it, so the numbered names
             // are checked until one is free.
             string? same = null;
-            string stem = Path.GetFileNameWithoutExtension(destination), ext = Path.GetExtension(destination);
-            for (var (p, n) = (destination, 2); same == null && existing(p) is { } e; p = Path.Combine(folder, $"{stem} ({n++}){ext}"))
+            for (var (p, n) = (destination, 2); same == null && existing(p) is { } e; p = FileNaming.Numbered(destination, n++))
                 if (e.Size == size && Math.Abs((e.Modified - modified).TotalSeconds) <= 2 && !planned.Contains(p)) same = p;
             if (same != null)
             {
