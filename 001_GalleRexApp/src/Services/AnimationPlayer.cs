@@ -14,7 +14,7 @@ using GalleRex.Core.Imaging;
 
 namespace GalleRex.App.Services;
 
-/// <summary>Spielt <see cref="AnimationDecoder"/>-Frames ab (WP07).</summary>
+/// <summary>Spielt <see cref="AnimationDecoder"/>-Frames ab.</summary>
 public sealed class AnimationPlayer : System.IDisposable
 {
     /// <summary>

@@ -17,7 +17,7 @@ using GalleRex.Core.Files;
 
 namespace GalleRex.App.Services;
 
-/// <summary>Kontaktabzug-Einstellungen (WP31).</summary>
+/// <summary>Kontaktabzug-Einstellungen.</summary>
 public sealed class ContactSheetSettings
 {
     public int Columns { get; set; } = 4;
@@ -28,7 +28,7 @@ public sealed class ContactSheetSettings
     public bool Header { get; set; } = true;
 }
 
-/// <summary>Massenkonvertierung-Einstellungen (WP26).</summary>
+/// <summary>Massenkonvertierung-Einstellungen.</summary>
 public sealed class ConvertSettings
 {
     public ConvertFormat Format { get; set; }
@@ -40,14 +40,14 @@ public sealed class ConvertSettings
     public ConvertConflict Conflict { get; set; }
 }
 
-/// <summary>Comic/Manga-Einstellungen (WP25).</summary>
+/// <summary>Comic/Manga-Einstellungen.</summary>
 public sealed class ComicSettings
 {
     public bool Spread { get; set; } = true;
     public bool Rtl { get; set; }
 }
 
-/// <summary>Duplikatsuche-Einstellungen (WP15).</summary>
+/// <summary>Duplikatsuche-Einstellungen.</summary>
 public sealed class DuplicateSettings
 {
     public bool Recursive { get; set; }
@@ -55,7 +55,7 @@ public sealed class DuplicateSettings
     public int Level { get; set; } = 12;
 }
 
-/// <summary>Diashow-Einstellungen (WP10).</summary>
+/// <summary>Diashow-Einstellungen.</summary>
 public sealed class SlideshowSettings
 {
     public double IntervalSeconds { get; set; } = 4.0;
@@ -65,7 +65,7 @@ public sealed class SlideshowSettings
     public bool ShowInfo { get; set; }
 }
 
-/// <summary>Fotoimport-Einstellungen (WP13).</summary>
+/// <summary>Fotoimport-Einstellungen.</summary>
 public sealed class ImportSettings
 {
     public string? Source { get; set; }

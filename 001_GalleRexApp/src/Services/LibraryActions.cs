@@ -34,7 +34,7 @@ public static class LibraryActions
         [ColorLabel.Red, ColorLabel.Yellow, ColorLabel.Green, ColorLabel.Blue, ColorLabel.Purple];
 
     /// <summary>
-    /// Every value other than the five coloured labels, including Keine, gets the "no label" text.
+    /// Every value other than the five coloured labels, including None, gets the "no label" text.
     /// </summary>
     public static string LabelName(ColorLabel l) => l switch
     {
@@ -43,7 +43,7 @@ public static class LibraryActions
     };
 
     /// <summary>
-    /// The digits only appear as gesture text in the menu. Violett and Keine get an empty string,
+    /// The digits only appear as gesture text in the menu. Purple and None get an empty string,
     /// so their entries show no key.
     /// </summary>
     public static string LabelKey(ColorLabel l) => l switch
@@ -54,7 +54,7 @@ public static class LibraryActions
 
     /// <summary>
     /// The brush is looked up by the resource key "Label" plus the enum name, for example
-    /// "LabelRot". Keine gives null, and so does a missing or non-brush resource.
+    /// "LabelRed". None gives null, and so does a missing or non-brush resource.
     /// </summary>
     public static Brush? LabelBrush(ColorLabel l) => l == ColorLabel.None ? null
         : Application.Current.TryFindResource("Label" + l) as Brush;
@@ -65,8 +65,8 @@ public static class LibraryActions
     {
         // An empty selection returns the requested label without touching metadata or saving.
         if (items.Count == 0) return label;
-        // Toggle rule: if all three selected items are already Gelb and Gelb is clicked, every
-        // item becomes Keine. A mixed selection is set to Gelb throughout.
+        // Toggle rule: if all three selected items are already Yellow and Yellow is clicked, every
+        // item becomes None. A mixed selection is set to Yellow throughout.
         if (label != ColorLabel.None && items.All(i => i.Label == label)) label = ColorLabel.None;
         foreach (var it in items)
         {
@@ -77,7 +77,7 @@ public static class LibraryActions
         }
         // The store is saved once after the loop, not once per item.
         App.Metadata.Save();
-        // Returns the label actually applied, so after a toggle the caller's callback sees Keine.
+        // Returns the label actually applied, so after a toggle the caller's callback sees None.
         return label;
     }
 
@@ -87,7 +87,7 @@ public static class LibraryActions
     {
         // Clearing first lets the same menu be refilled repeatedly without duplicate entries.
         menu.Items.Clear();
-        // Keine comes last, after the coloured labels in Labels order.
+        // None comes last, after the coloured labels in Labels order.
         foreach (var l in Labels.Append(ColorLabel.None))
         {
             var item = new Ctrl.MenuItem { Header = LabelName(l), InputGestureText = LabelKey(l) };

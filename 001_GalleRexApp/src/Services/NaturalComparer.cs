@@ -36,13 +36,13 @@ public static class BitmapConvert
             bmp.AlphaType == SkiaSharp.SKAlphaType.Opaque
                 ? System.Windows.Media.PixelFormats.Bgr32 : System.Windows.Media.PixelFormats.Pbgra32,
             null, bmp.GetPixels(), bmp.RowBytes * bmp.Height, bmp.RowBytes);
-        // WP07-F2: Frames kreuzen Thread-Grenzen (Hintergrund-Decode → UI-Thread) → einfrieren, sonst
+        // Frames kreuzen Thread-Grenzen (Hintergrund-Decode → UI-Thread) → einfrieren, sonst
         // „WPF objects created on one thread cannot be used on another".
         src.Freeze();
         return src;
     }
 
-    /// <summary>WP09: JPEG/PNG/WebP/... → BitmapSource (BGRA); null = nicht darstellbar.</summary>
+    /// <summary>JPEG/PNG/WebP/... → BitmapSource (BGRA); null = nicht darstellbar.</summary>
     public static System.Windows.Media.Imaging.BitmapSource? FromEncoded(byte[] data)
     {
         using var bmp = SkiaSharp.SKBitmap.Decode(data);
