@@ -102,7 +102,7 @@ public sealed class PreviewCache
     private void Queue(string path, TaskCompletionSource<BitmapSource> entry) => _queue.Enqueue(path, _ =>
     {
         using var bmp = ImageLoader.Load(path);
-        return (BitmapSource)bmp.ToBitmapSource();
+        return bmp.ToBitmapSource();
     }, (BitmapSource? bmp, Exception? error) =>
     {
         if (bmp is not null) entry.TrySetResult(bmp);
