@@ -105,7 +105,7 @@ public sealed class ImportWindow : SmallDialog
     }
 
     /// <summary>A path box of fixed width that takes a folder dropped from Explorer.</summary>
-    private static FrameworkElement Grow(TextBox box, string automationId, string toolTip, Action<string> onDrop)
+    private static FrameworkElement PathBox(TextBox box, string automationId, string toolTip, Action<string> onDrop)
     {
         box.Width = 360;
         box.ToolTip = toolTip;
@@ -486,7 +486,7 @@ public sealed class ImportWindow : SmallDialog
 
         var content = new StackPanel();
 
-        var source = Row(T("Quelle"), Grow(_source, "ImportSource", T("Pfad zum Ordner auf der Speicherkarte"), b => _source.Text = b),
+        var source = Row(T("Quelle"), PathBox(_source, "ImportSource", T("Pfad zum Ordner auf der Speicherkarte"), b => _source.Text = b),
             SmallButton("…", Pick, "PickImportSource", T("Quelle wählen")), 0);
         content.Children.Add(source);
         // Every field starts from the saved import settings.
@@ -499,7 +499,7 @@ public sealed class ImportWindow : SmallDialog
         _cards.SelectionChanged += Card;
         content.Children.Add(_cardsRow);
 
-        var target = Row(T("Ziel"), Grow(_target, "ImportTarget", T("Zielordner für die importierten Fotos"), b => { _target.Text = b; Replan(); }),
+        var target = Row(T("Ziel"), PathBox(_target, "ImportTarget", T("Zielordner für die importierten Fotos"), b => { _target.Text = b; Replan(); }),
             SmallButton("…", PickTarget, "PickImportTarget", T("Zielordner wählen")), 12);
         content.Children.Add(target);
         // Without a saved target, the export output directory is used.
