@@ -142,7 +142,7 @@ public sealed class ImportWindow : SmallDialog
     }
 
     /// <summary>The content above the row of buttons; Run adds its button to that row.</summary>
-    private void Show(string title, UIElement content, params Button[] buttons)
+    private void SetContent(string title, UIElement content, params Button[] buttons)
     {
         Title = title;
         var panel = new StackPanel { Margin = new Thickness(18) };
@@ -550,7 +550,7 @@ public sealed class ImportWindow : SmallDialog
         _close = MakeButton(T("Schliessen"), Cancel, "ImportCancel");
 
         // The import button stays disabled until Replan finds at least one new file.
-        Show(T("Fotos importieren"), content, _import, _close, MakeButton(T("Erneut lesen"), Reload, "ImportScan"));
+        SetContent(T("Fotos importieren"), content, _import, _close, MakeButton(T("Erneut lesen"), Reload, "ImportScan"));
         // Handlers are attached after the content is built, so OnLoaded only runs once every
         // control it uses exists.
         Loaded += OnLoaded;
