@@ -70,7 +70,7 @@ public sealed class SettingsWindow : SmallDialog
         foreach (double size in IconCatalog.MenuFontSizes)
         {
             string label = size.ToString("0.#", L.Culture);
-            if (size == 12.5) label = L.F("{0} (Standard)", label);
+            if (size == IconCatalog.DefaultMenuFontSize) label = L.F("{0} (Standard)", label);
             fontSize.Items.Add(new ComboBoxItem { Content = label, Tag = size, IsSelected = size == IconService.MenuFontSize });
         }
         var iconSet = new ComboBox { MinWidth = 200, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 6, 0, 0) };
