@@ -86,11 +86,11 @@ public sealed class SettingsWindow : SmallDialog
 
         void ApplyIcons()
         {
-            if (fontSize.SelectedItem is ComboBoxItem size && size.Tag is double fontSize2 &&
+            if (fontSize.SelectedItem is ComboBoxItem size && size.Tag is double sizeTag &&
                 iconSet.SelectedItem is ComboBoxItem set && set.Tag is IconSet setTag &&
                 iconSize.SelectedItem is ComboBoxItem level && level.Tag is IconSizeLevel levelTag)
             {
-                IconService.ApplyAndSave(setTag, levelTag, fontSize2);
+                IconService.ApplyAndSave(setTag, levelTag, sizeTag);
             }
         }
         fontSize.SelectionChanged += (_, _) => ApplyIcons();
