@@ -34,7 +34,7 @@ public sealed class OcrResultDialog : SmallDialog
 
         var box = new TextBox
         {
-            Text = result.Text.Length > 0 ? result.Text : "",
+            Text = result.Text,
             AcceptsReturn = true,
             TextWrapping = TextWrapping.Wrap,
             IsReadOnly = false,
