@@ -115,7 +115,7 @@ public sealed class KeywordsDialog : SmallDialog
         // is null (mixed). With 0 it is false and with 3 it is true. An empty selection always
         // yields false.
         int n = _items.Count(i => i.Keywords.Contains(keyword, StringComparer.OrdinalIgnoreCase));
-        return n == 0 ? false : n == _items.Count ? (bool?)true : null;
+        return n == 0 ? false : n == _items.Count ? true : null;
     }
 
     private void AddBox(string keyword, bool? state)
