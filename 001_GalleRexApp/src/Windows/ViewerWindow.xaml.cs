@@ -558,13 +558,13 @@ public partial class ViewerWindow : Window
         var logical = View.ScreenToImage(mouse);
         // At Scale 1 the loupe shows 280 / 3 ≈ 93 image pixels across its 280 units, a threefold
         // enlargement.
-        double src0 = LoupeSize / (View.Scale * LoupeFactor); // Quellausschnitt in logischen Pixeln
+        double span = LoupeSize / (View.Scale * LoupeFactor); // Quellausschnitt in logischen Pixeln
         _loupeBrush.ImageSource = src;
         // Centres the source rectangle on the pointer as fractions of the image. With a
         // 4000-pixel-wide image, X = 2000 and span 93.3, the left edge is (2000 − 46.7) / 4000 ≈
         // 0.488 and the width ≈ 0.023.
-        _loupeBrush.Viewbox = new Rect((logical.X - src0 / 2) / size.Width, (logical.Y - src0 / 2) / size.Height,
-            src0 / size.Width, src0 / size.Height);
+        _loupeBrush.Viewbox = new Rect((logical.X - span / 2) / size.Width, (logical.Y - span / 2) / size.Height,
+            span / size.Width, span / size.Height);
         // The border is aligned top-left, so this margin puts its centre on the pointer.
         _loupe.Margin = new Thickness(mouse.X - LoupeSize / 2, mouse.Y - LoupeSize / 2, 0, 0);
         bool insideImage = logical.X >= 0 && logical.Y >= 0 && logical.X < size.Width && logical.Y < size.Height;
