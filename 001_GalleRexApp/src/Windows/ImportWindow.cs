@@ -105,7 +105,7 @@ public sealed class ImportWindow : SmallDialog
     }
 
     /// <summary>A path box of fixed width that takes a folder dropped from Explorer.</summary>
-    private static FrameworkElement Grow(TextBox box, string automationId, string toolTip, Action<string> onDrop)
+    private static FrameworkElement PathBox(TextBox box, string automationId, string toolTip, Action<string> onDrop)
     {
         box.Width = 360;
         box.ToolTip = toolTip;
@@ -142,7 +142,7 @@ public sealed class ImportWindow : SmallDialog
     }
 
     /// <summary>The content above the row of buttons; Run adds its button to that row.</summary>
-    private void Show(string title, UIElement content, params Button[] buttons)
+    private void SetContent(string title, UIElement content, params Button[] buttons)
     {
         Title = title;
         var panel = new StackPanel { Margin = new Thickness(18) };
@@ -486,7 +486,7 @@ public sealed class ImportWindow : SmallDialog
 
         var content = new StackPanel();
 
-        var source = Row(T("Quelle"), Grow(_source, "ImportSource", T("Pfad zum Ordner auf der Speicherkarte"), b => _source.Text = b),
+        var source = Row(T("Quelle"), PathBox(_source, "ImportSource", T("Pfad zum Ordner auf der Speicherkarte"), b => _source.Text = b),
             SmallButton("…", Pick, "PickImportSource", T("Quelle wählen")), 0);
         content.Children.Add(source);
         // Every field starts from the saved import settings.
@@ -499,7 +499,7 @@ public sealed class ImportWindow : SmallDialog
         _cards.SelectionChanged += Card;
         content.Children.Add(_cardsRow);
 
-        var target = Row(T("Ziel"), Grow(_target, "ImportTarget", T("Zielordner für die importierten Fotos"), b => { _target.Text = b; Replan(); }),
+        var target = Row(T("Ziel"), PathBox(_target, "ImportTarget", T("Zielordner für die importierten Fotos"), b => { _target.Text = b; Replan(); }),
             SmallButton("…", PickTarget, "PickImportTarget", T("Zielordner wählen")), 12);
         content.Children.Add(target);
         // Without a saved target, the export output directory is used.
@@ -550,7 +550,7 @@ public sealed class ImportWindow : SmallDialog
         _close = MakeButton(T("Schliessen"), Cancel, "ImportCancel");
 
         // The import button stays disabled until Replan finds at least one new file.
-        Show(T("Fotos importieren"), content, _import, _close, MakeButton(T("Erneut lesen"), Reload, "ImportScan"));
+        SetContent(T("Fotos importieren"), content, _import, _close, MakeButton(T("Erneut lesen"), Reload, "ImportScan"));
         // Handlers are attached after the content is built, so OnLoaded only runs once every
         // control it uses exists.
         Loaded += OnLoaded;
