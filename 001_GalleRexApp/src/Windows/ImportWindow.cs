@@ -277,7 +277,7 @@ public sealed class ImportWindow : SmallDialog
     private ImportOptions Options()
     {
         string target = _target.Text.Trim().Trim('"');
-        // Without a selection, folders fall back to ByYear and names to KeepOriginal.
+        // Without a selection, folders fall back to Year and names to Keep.
         ImportFolders folders = ((_folders.SelectedItem as ComboBoxItem)?.Tag as ImportFolders?) ?? ImportFolders.Year;
         ImportNames names = ((_names.SelectedItem as ComboBoxItem)?.Tag as ImportNames?) ?? ImportNames.Keep;
         return new ImportOptions(target, folders, names);
@@ -317,7 +317,7 @@ public sealed class ImportWindow : SmallDialog
         if (req != _scanRequest) return;        // inzwischen wurde erneut geplant
         _plan = plan;
         _planOptions = options;
-        // Only New items are counted, sized and copied; Duplicate items are reported as already
+        // Only Planned items are counted, sized and copied; AlreadyThere items are reported as already
         // imported.
         var fresh = plan.Where(i => i.Status == ImportStatus.Planned).ToList();
         int dup = plan.Count(i => i.Status == ImportStatus.AlreadyThere);
@@ -335,7 +335,7 @@ public sealed class ImportWindow : SmallDialog
     private async void Run()
     {
         if (_plan == null || _runCts != null) return;
-        // Copies only items planned as New; with none the method returns before saving anything.
+        // Copies only Planned items; with none the method returns before saving anything.
         List<ImportItem> todo = _plan.Where(i => i.Status == ImportStatus.Planned).ToList();
         if (todo.Count == 0) return;
         var options = Options();
