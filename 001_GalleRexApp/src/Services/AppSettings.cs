@@ -129,7 +129,7 @@ public sealed class AppSettings
     /// </summary>
     public GalleRex.Core.Appearance.IconSet IconSet { get; set; }
     public GalleRex.Core.Appearance.IconSizeLevel IconSize { get; set; } = GalleRex.Core.Appearance.IconSizeLevel.Mittel;
-    public double MenuFontSize { get; set; } = 12.5;
+    public double MenuFontSize { get; set; } = GalleRex.Core.Appearance.IconCatalog.DefaultMenuFontSize;
 
     /// <summary>
     /// AllowNamedFloatingPointLiterals is required because the NaN window position defaults would

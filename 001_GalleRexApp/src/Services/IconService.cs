@@ -23,7 +23,7 @@ public static class IconService
 
     public static IconSet Set { get; private set; } = IconSet.Modern;
     public static IconSizeLevel Size { get; private set; } = IconSizeLevel.Mittel;
-    public static double MenuFontSize { get; private set; } = 12.5;
+    public static double MenuFontSize { get; private set; } = IconCatalog.DefaultMenuFontSize;
 
     public static double IconPixels => IconCatalog.PixelSize(Size);
 
