@@ -94,18 +94,18 @@ public static class FileAssociations
         try
         {
             uint len = 0;
-            const int verify = 0x420;  // ASSOCF_INIT_IGNOREUNKNOWN | ASSOCF_NOTRUNCATE
+            const int flags = 0x420;  // ASSOCF_INIT_IGNOREUNKNOWN | ASSOCF_NOTRUNCATE
             // The first call passes no buffer and only asks for the needed length, which the API
             // reports with the return value 1 (S_FALSE). Any other result, or a length of zero,
             // means there is no association.
-            if (AssocQueryString(verify, what, ext, null, null, ref len) != 1 || len == 0)
+            if (AssocQueryString(flags, what, ext, null, null, ref len) != 1 || len == 0)
             {
                 return null;
             }
             // The length from the first call includes the terminating null, so the second call,
             // which must return 0 (S_OK), fits into this buffer.
             var buf = new StringBuilder((int)len);
-            return AssocQueryString(verify, what, ext, null, buf, ref len) == 0 ? buf.ToString() : null;
+            return AssocQueryString(flags, what, ext, null, buf, ref len) == 0 ? buf.ToString() : null;
         }
         catch (Exception)
         {
