@@ -66,13 +66,13 @@ public static class DateTools
         var planned = files.Select(f => (file: f, taken: takenOf(f))).ToList();
 
         // Ziele, die mehrfach vorkommen, gelten für alle betroffenen Dateien als Konflikt
-        var taken = planned.Where(p => p.taken is not null)
-                           .Select(p => (p.file, target: Path.GetFullPath(Path.Combine(Path.GetDirectoryName(p.file)!,
-                                          NewName(p.file, p.taken!.Value, style, keepName)))))
-                           .GroupBy(p => p.target, StringComparer.OrdinalIgnoreCase)
-                           .Where(g => g.Count() > 1)
-                           .Select(g => g.Key)
-                           .ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var shared = planned.Where(p => p.taken is not null)
+                            .Select(p => (p.file, target: Path.GetFullPath(Path.Combine(Path.GetDirectoryName(p.file)!,
+                                           NewName(p.file, p.taken!.Value, style, keepName)))))
+                            .GroupBy(p => p.target, StringComparer.OrdinalIgnoreCase)
+                            .Where(g => g.Count() > 1)
+                            .Select(g => g.Key)
+                            .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
         // Checks run in order: no date, same name, shared target, occupied target. A file that
         // already has its new name counts as Unchanged even if another file also maps to that
@@ -92,7 +92,7 @@ public static class DateTools
 
             // This test is ordinal, so a change only in letter case counts as a rename; its target
             // is its own path and is therefore not reported as an existing file.
-            result.Add(BatchRename.Classify(file, newName, target, taken, selfPaths, exists));
+            result.Add(BatchRename.Classify(file, newName, target, shared, selfPaths, exists));
         }
         return result;
     }
