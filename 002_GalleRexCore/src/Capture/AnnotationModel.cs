@@ -340,7 +340,7 @@ public sealed class TextAnnotation : Annotation
             float lineH = font.Spacing;
             // Adds 6 pixels of padding on each side around the widest line and the stacked line
             // heights; Draw insets the text by the same 6.
-            return new SKRect(Position.X, Position.Y, Position.X + w + 12f, Position.Y + lineH * Lines.Length + 12f);
+            return new SKRect(Position.X, Position.Y, Position.X + w + 2 * Pad, Position.Y + lineH * Lines.Length + 2 * Pad);
         }
     }
 
@@ -362,10 +362,10 @@ public sealed class TextAnnotation : Annotation
         using var text = Fill(Color);
         // Ascent is negative in Skia, so subtracting it puts the first baseline one ascent below
         // the 6-pixel top padding.
-        float y = Position.Y + 6f - font.Metrics.Ascent;
+        float y = Position.Y + Pad - font.Metrics.Ascent;
         foreach (var line in Lines)
         {
-            c.DrawText(line, Position.X + 6f, y, SKTextAlign.Left, font, text);
+            c.DrawText(line, Position.X + Pad, y, SKTextAlign.Left, font, text);
             y += font.Spacing;
         }
     }
