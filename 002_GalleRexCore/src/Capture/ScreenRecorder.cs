@@ -189,7 +189,7 @@ public sealed partial class ScreenRecorder : IDisposable
             MediaInterop.SetGuid(outType, MediaInterop.MF_MT_SUBTYPE, MediaInterop.MFAudioFormat_AAC);
             MediaInterop.SetUInt32(outType, MediaInterop.MF_MT_AUDIO_BITS_PER_SAMPLE, 16);
             MediaInterop.SetUInt32(outType, MediaInterop.MF_MT_AUDIO_SAMPLES_PER_SECOND, (uint)sampleRate);
-            MediaInterop.SetUInt32(outType, MediaInterop.MF_MT_AUDIO_NUM_CHANNELS, 2);
+            MediaInterop.SetUInt32(outType, MediaInterop.MF_MT_AUDIO_NUM_CHANNELS, AudioCapture.Channels);
             // 160·1000/8 = 20 000 bytes per second, an AAC target of 160 kbit/s.
             MediaInterop.SetUInt32(outType, MediaInterop.MF_MT_AUDIO_AVG_BYTES_PER_SECOND, 160 * 1000 / 8);
             var stream = MediaInterop.AddStream(writer, outType);
@@ -199,7 +199,7 @@ public sealed partial class ScreenRecorder : IDisposable
             MediaInterop.SetGuid(inType, MediaInterop.MF_MT_SUBTYPE, MediaInterop.MFAudioFormat_PCM);
             MediaInterop.SetUInt32(inType, MediaInterop.MF_MT_AUDIO_BITS_PER_SAMPLE, 16);
             MediaInterop.SetUInt32(inType, MediaInterop.MF_MT_AUDIO_SAMPLES_PER_SECOND, (uint)sampleRate);
-            MediaInterop.SetUInt32(inType, MediaInterop.MF_MT_AUDIO_NUM_CHANNELS, 2);
+            MediaInterop.SetUInt32(inType, MediaInterop.MF_MT_AUDIO_NUM_CHANNELS, AudioCapture.Channels);
             // Block alignment is 2 channels × 2 bytes = 4, so the byte rate is sampleRate·4, for
             // example 192 000 at 48 kHz.
             MediaInterop.SetUInt32(inType, MediaInterop.MF_MT_AUDIO_BLOCK_ALIGNMENT, 4);
