@@ -35,7 +35,7 @@ public static class ExportEngine
 
         // Height mirrors the same four cases. With both exact edges set, the crop's ratio is not
         // consulted; DefaultCrop produces a crop of that ratio through EffectiveAspect.
-        double h = (v.Width is > 0 && v.Height is > 0) ? (double)v.Height.Value
+        double h = (v.Width is > 0 && v.Height is > 0) ? v.Height.Value
                  : (v.Width is > 0) ? (double)v.Width.Value * cropH / cropW
                  : (v.Height is > 0) ? v.Height.Value
                  : cropH;
