@@ -1,7 +1,7 @@
 namespace GalleRex.Core.Capture;
 
 /// <summary>
-/// Geometry of the recording toolbar's grab handle (spec: the window's round bottom edge
+/// Geometry of the recording toolbar's grab handle (the window's round bottom edge
 /// carries a tab that can be grabbed and dragged). The toolbar leaves its bottom strip free
 /// of buttons, and the tab sits centred inside that strip - a pure layout rule, testable
 /// without any window.

@@ -63,7 +63,7 @@ public sealed class ObscureAnnotation : Annotation
         else
         {
             // Blur: fill a paint with an image filter blur and draw the captured content over
-            // the clipped region. Blur sigma = Strength (spec). Sigma can never be 0 - clamp
+            // the clipped region. Blur sigma = Strength. Sigma can never be 0 - clamp
             // to at least 1. DrawImage draws the SKImage honouring the paint's image filter
             // for the whole image; the canvas clip above is what limits it to the region.
             float sigma = Math.Max(1f, Strength);
