@@ -278,8 +278,8 @@ public sealed class ContactSheetWindow : Window
         {
             Columns = columns,
             Rows = rows,
-            PageWidth = landscape ? 1122.5196850393702 : 793.7007874015749,
-            PageHeight = landscape ? 793.7007874015749 : 1122.5196850393702,
+            PageWidth = landscape ? ContactSheet.A4Height : ContactSheet.A4Width,
+            PageHeight = landscape ? ContactSheet.A4Width : ContactSheet.A4Height,
             CaptionLines = (_showName.IsChecked == true ? 1 : 0) + (_showDetails.IsChecked == true ? 1 : 0),
             HeaderHeight = header ? 24 : 0,
             FooterHeight = header ? 16 : 0,
