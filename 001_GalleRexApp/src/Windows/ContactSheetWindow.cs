@@ -695,11 +695,11 @@ public sealed class ContactSheetWindow : Window
                 // Rendering at 150 dpi scales the 96-per-inch content to fill the larger pixel
                 // size. Pbgra32 matches Skia's premultiplied Bgra8888 byte for byte, so CopyPixels
                 // can copy straight into the SKBitmap's buffer.
-                var target96 = new RenderTargetBitmap(pixW, pixH, dpi, dpi, PixelFormats.Pbgra32);
-                target96.Render(element);
+                var pageTarget = new RenderTargetBitmap(pixW, pixH, dpi, dpi, PixelFormats.Pbgra32);
+                pageTarget.Render(element);
                 var skBitmap = new SkiaSharp.SKBitmap(pixW, pixH,
                     SkiaSharp.SKColorType.Bgra8888, SkiaSharp.SKAlphaType.Premul);
-                target96.CopyPixels(new Int32Rect(0, 0, pixW, pixH),
+                pageTarget.CopyPixels(new Int32Rect(0, 0, pixW, pixH),
                     skBitmap.GetPixels(), skBitmap.ByteCount, skBitmap.RowBytes);
                 bitmaps.Add(skBitmap);
             }
