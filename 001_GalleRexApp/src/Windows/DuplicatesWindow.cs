@@ -362,11 +362,11 @@ public sealed class DuplicatesWindow : Window
     {
         foreach (var group in _entries.GroupBy(e => e.Group))
         {
-            var keep = DuplicateFinder.SuggestRemoval(
+            var remove = DuplicateFinder.SuggestRemoval(
                 new DuplicateGroup(group.Select(e => e.File).ToList()));
-            var keepPath = keep.Select(f => f.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var removePaths = remove.Select(f => f.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
             foreach (var e in group)
-                e.Box.IsChecked = keepPath.Contains(e.File.Path);
+                e.Box.IsChecked = removePaths.Contains(e.File.Path);
         }
     }
 
