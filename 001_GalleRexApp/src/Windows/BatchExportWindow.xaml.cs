@@ -216,9 +216,9 @@ public partial class BatchExportWindow : Window
 
         // Success comes from the flag, while warnings and failures come from the glyph. Skipped
         // rows carry the warning glyph, so they count as warnings.
-        int ok2 = rows.Count(r => r.Success), warn = rows.Count(r => r.Glyph == "\uE7BA"), fail = rows.Count(r => r.Glyph == "\uE711"), canc = rows.Count(r => r.Glyph is "\uE823" or "\uE895");
-        Summary.Text = L.F("Fertig: {0} erfolgreich", ok2) + (warn > 0 ? L.F(", {0} mit Hinweis", warn) : "") +
-                       (fail > 0 ? L.F(", {0} fehlgeschlagen", fail) : "") + (canc > 0 ? L.F(", {0} abgebrochen", canc) : "");
+        int succeeded = rows.Count(r => r.Success), warn = rows.Count(r => r.Glyph == "\uE7BA"), fail = rows.Count(r => r.Glyph == "\uE711"), cancelled = rows.Count(r => r.Glyph is "\uE823" or "\uE895");
+        Summary.Text = L.F("Fertig: {0} erfolgreich", succeeded) + (warn > 0 ? L.F(", {0} mit Hinweis", warn) : "") +
+                       (fail > 0 ? L.F(", {0} fehlgeschlagen", fail) : "") + (cancelled > 0 ? L.F(", {0} abgebrochen", cancelled) : "");
         // The relabelling comes after counting, so the cancelled count above still sees these rows
         // as waiting or in progress.
         foreach (var r in rows.Where(r => r.Glyph is "\uE823" or "\uE895"))
