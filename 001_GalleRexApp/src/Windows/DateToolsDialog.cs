@@ -48,8 +48,8 @@ public sealed class DateToolsDialog : SmallDialog
         var style = new ComboBox { MinWidth = 200 };
         // Adds one item per DateNameStyle value, showing the sample in that style plus ".jpg" and
         // carrying the enum value in Tag, which the execute handler reads back.
-        foreach (DateNameStyle style_ in Enum.GetValues<DateNameStyle>())
-            style.Items.Add(new ComboBoxItem { Content = DateTools.Stamp(example, style_) + ".jpg", Tag = style_ });
+        foreach (DateNameStyle nameStyle in Enum.GetValues<DateNameStyle>())
+            style.Items.Add(new ComboBoxItem { Content = DateTools.Stamp(example, nameStyle) + ".jpg", Tag = nameStyle });
         style.SelectedIndex = 0;
         var keep = new CheckBox { Content = L.T("Bisherigen Namen anhängen"), Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
         var renameRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(26, 6, 0, 0) };
