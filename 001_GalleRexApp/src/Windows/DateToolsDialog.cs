@@ -176,7 +176,7 @@ public sealed class DateToolsDialog : SmallDialog
     /// <summary>
     /// Applies the same 0..100000 rule as Offset to a single box, returning null otherwise.
     /// </summary>
-    internal static int? Spin(TextBox b) => int.TryParse(b.Text.Trim(), out var v) && v is >= 0 and <= 100_000 ? v : null;
+    internal static int? SpinValue(TextBox b) => int.TryParse(b.Text.Trim(), out var v) && v is >= 0 and <= 100_000 ? v : null;
 }
 
 /// <summary>Which of the three date tools the dialog chose.</summary>
