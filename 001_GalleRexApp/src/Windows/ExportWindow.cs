@@ -662,7 +662,6 @@ public sealed partial class ExportWindow : Window
             // to (2 + 1) % 3 = 0.
             case Key.Tab when ctrl:
                 if (_tabs.Count > 1) { VariantTabs.SelectedIndex = (VariantTabs.SelectedIndex + 1) % _tabs.Count; }
-                else break;
                 break;
             // Unmatched keys return before Handled is set, so they pass on to other handlers.
             default: return;
