@@ -73,7 +73,7 @@ public partial class EditorWindow
     /// <summary>
     /// True once loading has created a session.
     /// </summary>
-    internal bool IsLoaded2 => _session is not null;
+    internal bool IsImageLoaded => _session is not null;
     /// <summary>
     /// True only while crop mode is on, the file is a JPEG and the session was unmodified when crop
     /// mode started, because only then is the button both visible and enabled.
