@@ -11,7 +11,6 @@ using GalleRex.Core.Files;
 using GalleRex.Core.Imaging;
 using GalleRex.Core.Localization;
 
-using Controls = System.Windows.Controls;
 using MessageBox = System.Windows.MessageBox;
 using Panel = System.Windows.Controls.Panel;
 
