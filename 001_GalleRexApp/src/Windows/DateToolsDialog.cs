@@ -48,8 +48,8 @@ public sealed class DateToolsDialog : SmallDialog
         var style = new ComboBox { MinWidth = 200 };
         // Adds one item per DateNameStyle value, showing the sample in that style plus ".jpg" and
         // carrying the enum value in Tag, which the execute handler reads back.
-        foreach (DateNameStyle style_ in Enum.GetValues<DateNameStyle>())
-            style.Items.Add(new ComboBoxItem { Content = DateTools.Stamp(example, style_) + ".jpg", Tag = style_ });
+        foreach (DateNameStyle nameStyle in Enum.GetValues<DateNameStyle>())
+            style.Items.Add(new ComboBoxItem { Content = DateTools.Stamp(example, nameStyle) + ".jpg", Tag = nameStyle });
         style.SelectedIndex = 0;
         var keep = new CheckBox { Content = L.T("Bisherigen Namen anhängen"), Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
         var renameRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(26, 6, 0, 0) };
@@ -176,7 +176,7 @@ public sealed class DateToolsDialog : SmallDialog
     /// <summary>
     /// Applies the same 0..100000 rule as Offset to a single box, returning null otherwise.
     /// </summary>
-    internal static int? Spin(TextBox b) => int.TryParse(b.Text.Trim(), out var v) && v is >= 0 and <= 100_000 ? v : null;
+    internal static int? SpinValue(TextBox b) => int.TryParse(b.Text.Trim(), out var v) && v is >= 0 and <= 100_000 ? v : null;
 }
 
 /// <summary>Which of the three date tools the dialog chose.</summary>

@@ -18,13 +18,6 @@ using GalleRex.Core.Editing;
 using GalleRex.Core.Export;
 using GalleRex.Core.Imaging;
 using CoreLoc = GalleRex.Core.Localization.L;
-using WpfButton = System.Windows.Controls.Button;
-using WpfToggleButton = System.Windows.Controls.Primitives.ToggleButton;
-using WpfImage = System.Windows.Controls.Image;
-using WpfComboBox = System.Windows.Controls.ComboBox;
-using WpfListBox = System.Windows.Controls.ListBox;
-using WpfTextBlock = System.Windows.Controls.TextBlock;
-using WpfSlider = System.Windows.Controls.Slider;
 using WpfComboBoxItem = System.Windows.Controls.ComboBoxItem;
 using WpfSelectionChangedEventArgs = System.Windows.Controls.SelectionChangedEventArgs;
 using WpfRoutedPropertyChangedEventArgs = System.Windows.RoutedPropertyChangedEventArgs<double>;
@@ -73,7 +66,7 @@ public partial class EditorWindow
     /// <summary>
     /// True once loading has created a session.
     /// </summary>
-    internal bool IsLoaded2 => _session is not null;
+    internal bool IsImageLoaded => _session is not null;
     /// <summary>
     /// True only while crop mode is on, the file is a JPEG and the session was unmodified when crop
     /// mode started, because only then is the button both visible and enabled.
