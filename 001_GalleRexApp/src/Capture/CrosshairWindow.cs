@@ -62,7 +62,7 @@ public sealed partial class CrosshairWindow : Window, ICaptureTool
             if (p.X != _pos.X || p.Y != _pos.Y) { _pos = p; _surface.InvalidateVisual(); }
         }, Dispatcher);
         _timer.Start();
-        _keys.Add(0x1B, Close);
+        _keys.Add(TempHotkeys.VK_ESCAPE, Close);
         Closed += (_, _) => { _timer.Stop(); _keys.Dispose(); };
     }
 

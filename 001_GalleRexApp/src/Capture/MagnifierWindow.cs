@@ -81,9 +81,9 @@ public sealed class MagnifierWindow : Window, ICaptureTool
         _timer = new DispatcherTimer(TimeSpan.FromMilliseconds(40), DispatcherPriority.Render, (_, _) => Tick(), Dispatcher);
         _timer.Start();
         // The three hotkeys close the window and raise or lower the zoom, clamped to 16 and 2.
-        _keys.Add(0x1B, Close);
-        _keys.Add(0x6B, () => _zoom = Math.Min(16, _zoom + 1));
-        _keys.Add(0x6D, () => _zoom = Math.Max(2, _zoom - 1));
+        _keys.Add(TempHotkeys.VK_ESCAPE, Close);
+        _keys.Add(TempHotkeys.VK_ADD, () => _zoom = Math.Min(16, _zoom + 1));
+        _keys.Add(TempHotkeys.VK_SUBTRACT, () => _zoom = Math.Max(2, _zoom - 1));
         Closed += (_, _) => { _timer.Stop(); _keys.Dispose(); };
     }
 
