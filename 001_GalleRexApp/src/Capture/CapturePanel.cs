@@ -272,7 +272,7 @@ public sealed class CapturePanel : Window, ICaptureTool
         _outputText.Text = CaptureSettings.OutputName(s.Output);
         _delayText.Text = s.DelaySeconds == 0 ? L.T("Sofort") : $"{s.DelaySeconds} s";
         bool rec = _svc.Recorder.IsRecording;
-        s.Hotkeys.TryGetValue("Recorder", out var recHotkey);
+        s.Hotkeys.TryGetValue(CaptureSettings.RecorderHotkey, out var recHotkey);
         _videoButton.ToolTip = (rec ? L.T("Aufnahme beenden") : L.T("Videoaufnahme"))
             + (string.IsNullOrEmpty(recHotkey) ? "" : " (" + HotkeyManager.Display(recHotkey) + ")");
         var icon = (CaptureIcon)_videoButton.Content;

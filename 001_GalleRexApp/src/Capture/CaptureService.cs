@@ -97,7 +97,7 @@ public sealed class CaptureService : IDisposable
 
     private void OnHotkey(string name)
     {
-        if (name == "Recorder")
+        if (name == CaptureSettings.RecorderHotkey)
         {
             Recorder.Toggle();
             return;

@@ -89,7 +89,7 @@ public sealed class CaptureSettingsWindow : Windows.SmallDialog
         Ui.Row(hk, "", _hotkeysOn);
         foreach (var (mode, _) in CapturePanel.Modes)
             AddHotkeyRow(hk, mode.ToString(), CaptureSettings.ModeName(mode));
-        AddHotkeyRow(hk, "Recorder", Core.Localization.L.T("Bildschirmvideo aufnehmen"));
+        AddHotkeyRow(hk, CaptureSettings.RecorderHotkey, Core.Localization.L.T("Bildschirmvideo aufnehmen"));
         _hotkeyStatus = Text("", true);
         Ui.Row(hk, "", _hotkeyStatus);
         var failed = CaptureService.Instance?.FailedHotkeys ?? [];
@@ -181,7 +181,7 @@ public sealed class CaptureSettingsWindow : Windows.SmallDialog
 
     private static string HotkeyName(string key)
         => System.Enum.TryParse<CaptureMode>(key, out var mode) ? CaptureSettings.ModeName(mode)
-           : key == "Recorder" ? Core.Localization.L.T("Bildschirmvideo aufnehmen")
+           : key == CaptureSettings.RecorderHotkey ? Core.Localization.L.T("Bildschirmvideo aufnehmen")
            : key;
 
     private void AddHotkeyRow(Grid g, string key, string label)

@@ -71,7 +71,7 @@ public sealed class TrayIcon : IDisposable
                 string.IsNullOrEmpty(hk) ? null : HotkeyManager.Display(hk));
         }
         menu.Items.Add(new Separator());
-        s.Hotkeys.TryGetValue("Recorder", out var rk);
+        s.Hotkeys.TryGetValue(CaptureSettings.RecorderHotkey, out var rk);
         Add(_svc.Recorder.IsRecording ? L.T("Aufnahme stoppen") : L.T("Bildschirmvideo aufnehmen …"),
             _svc.Recorder.Toggle, string.IsNullOrEmpty(rk) ? null : HotkeyManager.Display(rk));
         menu.Items.Add(new Separator());
