@@ -49,8 +49,8 @@ public sealed class CaptureService : IDisposable
             if (!CaptureInstance.TryOwn())
             {
                 if (CaptureInstance.Send(showPanel
-                        ? (activate ? "show" : "show-quiet")
-                        : "tray"))
+                        ? (activate ? CaptureInstance.Show : CaptureInstance.ShowQuiet)
+                        : CaptureInstance.Tray))
                     return null;
             }
             Instance = new CaptureService();
