@@ -278,7 +278,7 @@ public sealed class CapturePanel : Window, ICaptureTool
         var icon = (CaptureIcon)_videoButton.Content;
         icon.Glyph = rec ? "\uE71A" : "\uE714"; // StopRecord / Video
         if (rec)
-            TextElement.SetForeground(icon, new SolidColorBrush(Color.FromRgb((byte)224, (byte)64, (byte)64)));
+            TextElement.SetForeground(icon, new SolidColorBrush(Color.FromRgb(224, 64, 64)));
         else
             icon.SetResourceReference(TextElement.ForegroundProperty, "Text");
 
