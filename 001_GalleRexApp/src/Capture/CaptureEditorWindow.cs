@@ -179,8 +179,7 @@ public sealed class CaptureEditorWindow : Window
             {
                 Content = Ui.Icon(glyph, 17, ToolKey(tool)), ToolTip = tip, Margin = new Thickness(0, 1, 0, 1), Padding = new Thickness(7, 6, 7, 6)
             };
-            var t = tool;
-            b.Click += (_, _) => SetTool(t);
+            b.Click += (_, _) => SetTool(tool);
             _toolButtons[tool] = b;
             stack.Children.Add(b);
         }
