@@ -434,8 +434,7 @@ public sealed class CaptureService : IDisposable
 
                 case CaptureOutput.Email:
                     string name = CaptureNaming.Format(
-                        S.NameTemplate, DateTime.Now, S.Counter, r.WindowTitle, CaptureSettings.ModeName(r.Mode))
-                        ;
+                        S.NameTemplate, DateTime.Now, S.Counter, r.WindowTitle, CaptureSettings.ModeName(r.Mode));
                     string? err = CaptureOutputs.Email(
                         new[] { CaptureOutputs.TempAttachment(r.Image, name) },
                         L.T(""), nint.Zero);
