@@ -202,8 +202,8 @@ public sealed class RulerWindow : Window, ICaptureTool
         double along = v ? ActualHeight : ActualWidth, across = v ? ActualWidth : ActualHeight;
 
         // Leiste, wie ein gelbes Lineal mit dunkler Skala.
-        var scan = new SolidColorBrush(Color.FromArgb(0xE8, 0xF4, 0xD9, 0x8C));
-        dc.DrawRectangle(scan, new Pen(new SolidColorBrush(Color.FromRgb(0x8A, 0x5D, 0x1C)), 1), new System.Windows.Rect(0, 0, ActualWidth, ActualHeight));
+        var fill = new SolidColorBrush(Color.FromArgb(0xE8, 0xF4, 0xD9, 0x8C));
+        dc.DrawRectangle(fill, new Pen(new SolidColorBrush(Color.FromRgb(0x8A, 0x5D, 0x1C)), 1), new System.Windows.Rect(0, 0, ActualWidth, ActualHeight));
 
         var ink = new Pen(new SolidColorBrush(Color.FromRgb(0x30, 0x24, 0x10)), 1 / s); // 1 Pixel dünn
         double pixelsPerDip = System.Windows.Media.VisualTreeHelper.GetDpi(this).PixelsPerDip;
