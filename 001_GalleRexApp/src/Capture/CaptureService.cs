@@ -49,8 +49,8 @@ public sealed class CaptureService : IDisposable
             if (!CaptureInstance.TryOwn())
             {
                 if (CaptureInstance.Send(showPanel
-                        ? (activate ? "show" : "show-quiet")
-                        : "tray"))
+                        ? (activate ? CaptureInstance.Show : CaptureInstance.ShowQuiet)
+                        : CaptureInstance.Tray))
                     return null;
             }
             Instance = new CaptureService();
@@ -97,7 +97,7 @@ public sealed class CaptureService : IDisposable
 
     private void OnHotkey(string name)
     {
-        if (name == "Recorder")
+        if (name == CaptureSettings.RecorderHotkey)
         {
             Recorder.Toggle();
             return;
@@ -434,8 +434,7 @@ public sealed class CaptureService : IDisposable
 
                 case CaptureOutput.Email:
                     string name = CaptureNaming.Format(
-                        S.NameTemplate, DateTime.Now, S.Counter, r.WindowTitle, CaptureSettings.ModeName(r.Mode))
-                        ;
+                        S.NameTemplate, DateTime.Now, S.Counter, r.WindowTitle, CaptureSettings.ModeName(r.Mode));
                     string? err = CaptureOutputs.Email(
                         new[] { CaptureOutputs.TempAttachment(r.Image, name) },
                         L.T(""), nint.Zero);
