@@ -28,7 +28,7 @@ internal static class PcxDecoder
 
     public static SKBitmap Decode(byte[] d)
     {
-        var (width, height, hasAlpha0) = ReadInfo(d);
+        var (width, height, hasAlpha) = ReadInfo(d);
         int bpp = d[3], planes = d[65], bpl = Bytes.U16LE(d, 66);
         bool rle = d[2] == 1;
 
@@ -118,6 +118,6 @@ internal static class PcxDecoder
                 }
             }
         }
-        return pix.ToBitmap(hasAlpha0);
+        return pix.ToBitmap(hasAlpha);
     }
 }
