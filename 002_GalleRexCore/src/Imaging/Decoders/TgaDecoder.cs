@@ -30,7 +30,7 @@ internal static class TgaDecoder
     {
         var (w, h, maybeAlpha) = ReadInfo(d);
         int idLen = d[0], colorMapType = d[1], type = d[2];
-        int orgX = Bytes.U16LE(d, 3), orgN = Bytes.U16LE(d, 5), cmEntry = d[7];
+        int cmFirst = Bytes.U16LE(d, 3), cmLength = Bytes.U16LE(d, 5), cmEntry = d[7];
         int bpp = d[16]; int desc = d[17];
         bool rtl = (desc & 0x10) != 0, ttb = (desc & 0x20) != 0;
         bool indexed = (type & 3) == 1, rle = type >= 9;
@@ -41,12 +41,12 @@ internal static class TgaDecoder
         if (colorMapType == 1)
         {
             int cmBytes = (cmEntry + 7) / 8;
-            Bytes.Need(d, at, (long)orgN * cmBytes);
-            // The palette is sized to reach index orgX plus orgN entries, so slots below orgX stay
+            Bytes.Need(d, at, (long)cmLength * cmBytes);
+            // The palette is sized to reach index cmFirst plus cmLength entries, so slots below cmFirst stay
             // 0. Only 32-bit entries are read with alpha.
-            pal = new uint[orgX + orgN];
-            for (int i = 0; i < orgN; i++) pal[orgX + i] = ReadColor(d, at + i * cmBytes, cmEntry, kind: 2, cmEntry == 32 ? 8 : 0);
-            at += orgN * cmBytes;
+            pal = new uint[cmFirst + cmLength];
+            for (int i = 0; i < cmLength; i++) pal[cmFirst + i] = ReadColor(d, at + i * cmBytes, cmEntry, kind: 2, cmEntry == 32 ? 8 : 0);
+            at += cmLength * cmBytes;
         }
         if (indexed && (pal == null || bpp != 8))
             throw new ImageLoadException(L.T("TGA-Farbtabelle fehlt oder wird nicht unterstützt."));
