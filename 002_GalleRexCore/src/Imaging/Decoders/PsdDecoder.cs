@@ -55,20 +55,20 @@ internal static class PsdDecoder
         // that many bytes, so skipping one adds 4 plus its length.
         p += 4 + Bytes.U32BE(d, p);
         p += 4 + Bytes.U32BE(d, p);
-        // Despite its name, layers holds the byte length of the layer and mask section. The length
+        // layerSectionLength holds the byte length of the layer and mask section. The length
         // field is 8 bytes in version 2 files and 4 in version 1.
-        long layers = hd.Version == 2 ? Bytes.U64BE(d, p) : Bytes.U32BE(d, p);
+        long layerSectionLength = hd.Version == 2 ? Bytes.U64BE(d, p) : Bytes.U32BE(d, p);
         long q = p + (hd.Version == 2 ? 8 : 4);
-        if (layers < 0 || layers > d.Length - q)
+        if (layerSectionLength < 0 || layerSectionLength > d.Length - q)
             throw new ImageLoadException(L.T("PSD-Kopfdaten ungültig."));
         bool alpha = false;
-        if (layers > 0 && (hd.Version == 2 ? Bytes.U64BE(d, q) : Bytes.U32BE(d, q)) > 0)
+        if (layerSectionLength > 0 && (hd.Version == 2 ? Bytes.U64BE(d, q) : Bytes.U32BE(d, q)) > 0)
         {
             long r = q + (hd.Version == 2 ? 8 : 4);
             // Eine negative Ebenenzahl bedeutet: das Gesamtbild hat Transparenz.
             alpha = (short)Bytes.U16BE(d, r) < 0;
         }
-        imageData = q + layers;
+        imageData = q + layerSectionLength;
         return alpha;
     }
 
