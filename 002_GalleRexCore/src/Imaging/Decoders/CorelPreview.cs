@@ -235,14 +235,14 @@ internal static class CorelPreview
             // Palette entries are 4 bytes each and exist only up to 8 bits per pixel; a
             // colours-used value of 0 means the full 1 << bits table.
             int palette = bits <= 8 ? (clrUsed != 0 ? (int)clrUsed : 1 << bits) * 4 : 0;
-            int bmi = compression == 3 ? 12 : 0; // BI_BITFIELDS: drei Masken
+            int masks = compression == 3 ? 12 : 0; // BI_BITFIELDS: drei Masken
             int dibLen = d.Length - o;
             var bmp = new byte[14 + dibLen];
             bmp[0] = (byte)'B'; bmp[1] = (byte)'M';
             BinaryPrimitives.WriteInt32LittleEndian(bmp.AsSpan(2), bmp.Length);
             // The pixel data offset adds the file header, masks, info header and palette. For
             // example, 8 bits with clrUsed 0 gives 14 + 0 + 40 + 1024 = 1078.
-            BinaryPrimitives.WriteInt32LittleEndian(bmp.AsSpan(10), 14 + (int)bmi + 40 + palette);
+            BinaryPrimitives.WriteInt32LittleEndian(bmp.AsSpan(10), 14 + masks + 40 + palette);
             // Everything from the info header on is copied unchanged; leading padding bytes are
             // dropped, which is why dibLen is d.Length - o.
             s.CopyTo(bmp.AsSpan(14));
