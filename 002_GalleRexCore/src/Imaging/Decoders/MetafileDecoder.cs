@@ -285,8 +285,8 @@ internal static class MetafileDecoder
     {
         // Memory DC compatible with the screen; Render creates it, and the finally block deletes
         // it.
-        nint screen = CreateCompatibleDC(nint.Zero);
-        if (screen == nint.Zero)
+        nint memDc = CreateCompatibleDC(nint.Zero);
+        if (memDc == nint.Zero)
         {
             throw new ImageLoadException(L.T("GDI-Zeichenfläche nicht verfügbar."));
         }
@@ -304,13 +304,13 @@ internal static class MetafileDecoder
                 biPlanes = 1,
                 biBitCount = 32,
             };
-            dib = CreateDIBSection(screen, ref info, 0, out nint bits, nint.Zero, 0);
+            dib = CreateDIBSection(memDc, ref info, 0, out nint bits, nint.Zero, 0);
             if (dib == nint.Zero || bits == nint.Zero)
             {
                 throw new ImageLoadException(L.T("Zu wenig Speicher für die Metadatei."));
             }
 
-            old = SelectObject(screen, dib);
+            old = SelectObject(memDc, dib);
             // With edges capped at 8192 by Decode, the byte count is at most 268,435,456, so the
             // checked cast below fits in an int.
             long byteCount = (long)w * h * 4;
@@ -321,7 +321,7 @@ internal static class MetafileDecoder
             // not paint come out white.
             span.Fill(0xFF);
             var r = new RECT { left = 0, top = 0, right = w, bottom = h };
-            PlayEnhMetaFile(screen, hemf, ref r);
+            PlayEnhMetaFile(memDc, hemf, ref r);
             // Flushes batched GDI drawing so the bits are complete before they are read.
             GdiFlush();
 
@@ -354,7 +354,7 @@ internal static class MetafileDecoder
             // DIB is no longer selected when DeleteObject runs.
             if (old != nint.Zero)
             {
-                SelectObject(screen, old);
+                SelectObject(memDc, old);
             }
 
             if (dib != nint.Zero)
@@ -362,7 +362,7 @@ internal static class MetafileDecoder
                 DeleteObject(dib);
             }
 
-            DeleteDC(screen);
+            DeleteDC(memDc);
         }
     }
 }
