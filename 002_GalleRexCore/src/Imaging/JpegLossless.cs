@@ -139,10 +139,10 @@ public static class JpegLossless
         // coordinates, where the MCU grid actually lies.
         var box = MapBox(Inverse(d), wanted.Clamp(info.Width, info.Height), info.Width, info.Height);
         // Liegt die unvollständige Randseite nach der Transformation am Anfang, wird die Länge auf volle Blöcke gerundet.
-        bool swpEnd = (d.H && !d.T) || (d.V && d.T), vertEnd = (d.H && d.T) || (d.V && !d.T);
+        bool horizEnd = (d.H && !d.T) || (d.V && d.T), vertEnd = (d.H && d.T) || (d.V && !d.T);
         // Alignment happens in file coordinates: the horizontal axis uses McuWidth, which is
         // 8*Hmax of the stored frame.
-        var (x, x2) = AlignAxis(box.X, box.X + box.Width, w, info.McuWidth, swpEnd);
+        var (x, x2) = AlignAxis(box.X, box.X + box.Width, w, info.McuWidth, horizEnd);
         var (y, y2) = AlignAxis(box.Y, box.Y + box.Height, h, info.McuHeight, vertEnd);
         // The aligned file-space box is mapped forward again, so callers receive display
         // coordinates.
@@ -902,11 +902,11 @@ public static class JpegLossless
         d4 = D4.FromOrientation(j.Orientation).Then(op);
         if (j.Unsupported != null) return new LosslessCheck(false, j.Unsupported, false, 0, 0, 0);
         int bw = 8 * j.Hmax, bh = 8 * j.Vmax;
-        // swp and vert mark the axes whose partial edge block would leave the end of the image
+        // horiz and vert mark the axes whose partial edge block would leave the end of the image
         // under d4; there it must be trimmed.
-        bool swp = d4.H && !d4.T || d4.V && d4.T, vert = d4.H && d4.T || d4.V && !d4.T;
+        bool horiz = d4.H && !d4.T || d4.V && d4.T, vert = d4.H && d4.T || d4.V && !d4.T;
         // For example, width 1001 with 16-pixel MCUs loses 1001 % 16 = 9 columns, giving cw = 992.
-        int cw = swp ? j.Width - j.Width % bw : j.Width, ch = vert ? j.Height - j.Height % bh : j.Height;
+        int cw = horiz ? j.Width - j.Width % bw : j.Width, ch = vert ? j.Height - j.Height % bh : j.Height;
         if (cw == 0 || ch == 0) return new LosslessCheck(false, GalleRex.Core.Localization.L.T("Das Bild ist zu klein für eine verlustfreie Drehung."), false, 0, 0, 0);
         bool exact = cw == j.Width && ch == j.Height;
         // When d4.T is set, the output size swaps; the last value counts dropped columns plus
@@ -918,8 +918,8 @@ public static class JpegLossless
     {
         int bw = 8 * j.Hmax, bh = 8 * j.Vmax;
         // Uses the same trimming rule as Plan, so the written size equals the planned one.
-        bool swp = d.H && !d.T || d.V && d.T, vert = d.H && d.T || d.V && !d.T;
-        int cw = swp ? j.Width - j.Width % bw : j.Width, ch = vert ? j.Height - j.Height % bh : j.Height;
+        bool horiz = d.H && !d.T || d.V && d.T, vert = d.H && d.T || d.V && !d.T;
+        int cw = horiz ? j.Width - j.Width % bw : j.Width, ch = vert ? j.Height - j.Height % bh : j.Height;
         int w2 = d.T ? ch : cw, h2 = d.T ? cw : ch;
         // When d.T is set, the sampling factors and MCU extents swap along with the axes.
         int hmax = d.T ? j.Vmax : j.Hmax, vmax = d.T ? j.Hmax : j.Vmax;
