@@ -84,8 +84,7 @@ public static class JpegLossless
     {
         try
         {
-            var plan = Plan(Parse(File.ReadAllBytes(path), headerOnly: true), op, out _);
-            return plan;
+            return Plan(Parse(File.ReadAllBytes(path), headerOnly: true), op, out _);
         }
         catch (Exception ex) { return new LosslessCheck(false, Message(ex), false, 0, 0, 0); }
     }
