@@ -224,7 +224,7 @@ public sealed class PdfDialog : MultiImageDialog
     protected override string? AskTarget()
     {
         // The selected combo index picks the page size; index 0, or no selection at -1, falls to
-        // PerImageA4.
+        // A4Auto.
         _chosen = _size.SelectedIndex switch
         {
             1 => PdfPageSize.A4Portrait,

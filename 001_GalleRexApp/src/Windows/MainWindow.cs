@@ -452,7 +452,7 @@ public sealed class MainWindow : Window
         var key = e.Key == Key.System ? e.SystemKey : e.Key;
         var mods = Keyboard.Modifiers;
         if (e.OriginalSource is TextBox || mods == ModifierKeys.None && e.OriginalSource is TreeViewItem) return;
-        // The label keys that the label menu shows: 6–9 for Rot, Gelb, Grün, Blau.
+        // The label keys that the label menu shows: 6–9 for Red, Yellow, Green, Blue.
         if (mods == ModifierKeys.None && key is >= Key.D6 and <= Key.D9)
         {
             e.Handled = true;
