@@ -63,7 +63,7 @@ public static class ImageLoader
 
     private static SKBitmap DecodeWithWindows(string path, byte[] data)
     {
-        try { return EpsDecoder.Tiff(data); }
+        try { return EpsDecoder.DecodeWithWic(data); }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
             var hint = SupportedFormats.CodecHint(path);

@@ -169,7 +169,7 @@ internal static class EpsDecoder
         // a broken TIFF still leaves the metafile, and Decode can report the renderer's error.
         try
         {
-            if (p.Tiff != null) return Tiff(p.Tiff);
+            if (p.Tiff != null) return DecodeWithWic(p.Tiff);
         }
         catch (Exception e) when (e is not OutOfMemoryException) { }
         try
@@ -180,7 +180,7 @@ internal static class EpsDecoder
         return null;
     }
 
-    internal static SKBitmap Tiff(byte[] data)
+    internal static SKBitmap DecodeWithWic(byte[] data)
     {
         using var ms = new MemoryStream(data, writable: false);
         // OnLoad reads all pixels during Create, so the frame stays usable after the stream is
