@@ -76,7 +76,7 @@ public sealed class ImportSettings
 }
 
 /// <summary>
-/// App-Einstellungen (v0.6) als JSON.
+/// App-Einstellungen als JSON.
 /// </summary>
 public sealed class AppSettings
 {
