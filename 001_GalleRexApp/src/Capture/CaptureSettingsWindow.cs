@@ -34,7 +34,7 @@ public sealed class CaptureSettingsWindow : Windows.SmallDialog
         var tabs = new TabControl { Width = 560, Height = 400 };
 
         // ---- Output ------------------------------------------------------------------------
-        var out1 = Ui.FormGrid();
+        var output = Ui.FormGrid();
         _output = Ui.Combo(System.Enum.GetValues<CaptureOutput>().Select(CaptureSettings.OutputName), (int)_s.Output);
         _alsoClip = new CheckBox { Content = Core.Localization.L.T("Zusätzlich immer in die Zwischenablage kopieren"), IsChecked = _s.AlsoCopyToClipboard };
         _unsaved = Ui.Combo(new[]
@@ -48,20 +48,20 @@ public sealed class CaptureSettingsWindow : Windows.SmallDialog
         _format = Ui.Combo(System.Enum.GetValues<Core.Export.OutputFormat>().Select(Core.Export.OutputFormatInfo.DisplayName).ToList(), (int)_s.Format);
         _quality = new TextBox { Text = _s.Quality.ToString(), Width = 80, HorizontalAlignment = HorizontalAlignment.Left };
 
-        Ui.Row(out1, Core.Localization.L.T("Nach der Aufnahme"), _output);
-        Ui.Row(out1, "", _alsoClip);
-        Ui.Row(out1, Core.Localization.L.T("Editor ungespeichert schliessen"), _unsaved);
-        Ui.Row(out1, Core.Localization.L.T("Aufnahmeordner"), FolderRow(_folder, Core.Localization.L.T("Aufnahmeordner")));
-        Ui.Row(out1, Core.Localization.L.T("Dateiname"), _template);
-        Ui.Row(out1, "", Text(Core.Localization.L.T("Platzhalter: {datum} {zeit} {jahr} {monat} {tag} {fenster} {modus} {n} {n:3}"), true));
-        Ui.Row(out1, Core.Localization.L.T("Zähler {n}"), _counter);
-        Ui.Row(out1, Core.Localization.L.T("Beispiel"), _preview);
-        Ui.Row(out1, Core.Localization.L.T("Format"), _format);
-        Ui.Row(out1, Core.Localization.L.T("Qualität (JPEG/WebP)"), _quality);
+        Ui.Row(output, Core.Localization.L.T("Nach der Aufnahme"), _output);
+        Ui.Row(output, "", _alsoClip);
+        Ui.Row(output, Core.Localization.L.T("Editor ungespeichert schliessen"), _unsaved);
+        Ui.Row(output, Core.Localization.L.T("Aufnahmeordner"), FolderRow(_folder, Core.Localization.L.T("Aufnahmeordner")));
+        Ui.Row(output, Core.Localization.L.T("Dateiname"), _template);
+        Ui.Row(output, "", Text(Core.Localization.L.T("Platzhalter: {datum} {zeit} {jahr} {monat} {tag} {fenster} {modus} {n} {n:3}"), true));
+        Ui.Row(output, Core.Localization.L.T("Zähler {n}"), _counter);
+        Ui.Row(output, Core.Localization.L.T("Beispiel"), _preview);
+        Ui.Row(output, Core.Localization.L.T("Format"), _format);
+        Ui.Row(output, Core.Localization.L.T("Qualität (JPEG/WebP)"), _quality);
         _template.TextChanged += delegate { UpdatePreview(); };
         _counter.TextChanged += delegate { UpdatePreview(); };
         _format.SelectionChanged += delegate { UpdatePreview(); };
-        tabs.Items.Add(Tab(Core.Localization.L.T("Ausgabe"), out1));
+        tabs.Items.Add(Tab(Core.Localization.L.T("Ausgabe"), output));
 
         // ---- Capture -----------------------------------------------------------------------
         var cap = Ui.FormGrid();
@@ -134,14 +134,14 @@ public sealed class CaptureSettingsWindow : Windows.SmallDialog
         _oldIconSize = _s.IconSize;
         _iconSet = Ui.Combo(System.Enum.GetValues<Core.Appearance.IconSet>().Select(Services.IconService.SetName), (int)_s.IconSet);
         _iconSize = Ui.Combo(System.Enum.GetValues<Core.Appearance.IconSizeLevel>().Select(Services.IconService.SizeName), (int)_s.IconSize);
-        var preview2 = new WrapPanel { Margin = new Thickness(0, 4, 0, 0) };
+        var iconPreview = new WrapPanel { Margin = new Thickness(0, 4, 0, 0) };
         foreach (var (_, icon) in CapturePanel.BarModes)
-            preview2.Children.Add(new Border { Margin = new Thickness(0, 0, 10, 6), Child = Ui.Icon(icon, 16) });
+            iconPreview.Children.Add(new Border { Margin = new Thickness(0, 0, 10, 6), Child = Ui.Icon(icon, 16) });
         foreach (var (tool, icon, _) in CaptureEditorWindow.ToolList.Take(8))
-            preview2.Children.Add(new Border { Margin = new Thickness(0, 0, 10, 6), Child = Ui.Icon(icon, 17, CaptureEditorWindow.ToolKey(tool)) });
+            iconPreview.Children.Add(new Border { Margin = new Thickness(0, 0, 10, 6), Child = Ui.Icon(icon, 17, CaptureEditorWindow.ToolKey(tool)) });
         Ui.Row(look, Core.Localization.L.T("Symbole"), _iconSet);
         Ui.Row(look, Core.Localization.L.T("Symbolgrösse"), _iconSize);
-        Ui.Row(look, Core.Localization.L.T("Vorschau"), preview2);
+        Ui.Row(look, Core.Localization.L.T("Vorschau"), iconPreview);
         Ui.Row(look, "", Text(Core.Localization.L.T("Gilt für Aufnahmeleiste, Editor und Video-Steuerung – unabhängig von den Symbolen des Bildbetrachters. Farbige Symbole stammen aus «Segoe UI Emoji»; fehlt eines, erscheint das moderne Symbol."), true));
         // The combo boxes preview live; an unsaved preview is undone when the dialog closes.
         _iconSet.SelectionChanged += delegate { PreviewIcons(); };
