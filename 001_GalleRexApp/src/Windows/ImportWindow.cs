@@ -84,6 +84,9 @@ public sealed class ImportWindow : SmallDialog
         }
     }
 
+    /// <summary>The source and the videos choice that the scan data belong to.</summary>
+    private string ScanKey => SourcePath + "|" + (_videos.IsChecked == true);
+
     private static StackPanel Row(string label, FrameworkElement control, Button? extra, double top)
     {
         var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, top, 0, 0) };
@@ -198,7 +201,7 @@ public sealed class ImportWindow : SmallDialog
         string? source = SourcePath;
         bool videos = _videos.IsChecked == true;
         // Toggling videos changes the key, so the source is read again rather than reused.
-        string key = source + "|" + videos;
+        string key = ScanKey;
 
         // Same source and videos setting: only the plan is rebuilt from the cached capture data.
         if (key == _describedKey && _described != null) { Replan(); return; }
@@ -341,7 +344,7 @@ public sealed class ImportWindow : SmallDialog
         var options = Options();
         // A source or target typed since the plan is read and planned first; the import then
         // waits for the next press.
-        if (SourcePath + "|" + (_videos.IsChecked == true) != _describedKey || options != _planOptions) { Rescan(); return; }
+        if (ScanKey != _describedKey || options != _planOptions) { Rescan(); return; }
 
         // The choices are saved before copying starts, so they are kept even if the import is
         // cancelled or fails.
